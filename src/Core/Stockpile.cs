@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Brarinix.Core
+{
+    public class Stockpile : MonoBehaviour
+    {
+    }
+}
