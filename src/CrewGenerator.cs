@@ -95,6 +95,10 @@ public static class CrewGenerator
         }
     }
 
+    private enum CrewTier { HighSpecialist, Competent, Rough, Wildcard }
+
+    private enum SkillTemplate { Builder, Engineer, Grower, Medic, Officer, Generalist, LopsidedWildcard }
+
     // Name pools
     private static readonly string[] FirstNames =
 {

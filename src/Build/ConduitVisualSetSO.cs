@@ -21,10 +21,10 @@ namespace Brarinix.Build
         // -------------------------
         // Public API
         // -------------------------
-        public void GetVisual(int mask, bool isFull, out TileBase tile, out Rot4 rot)
+        public void GetVisual(int mask, bool isFull, out TileBase tile, out Rotation4 rot)
         {
             tile = null;
-            rot = Rot4.R0;
+            rot = Rotation4.R0;
 
             // Local helpers pick the empty or full variant
             TileBase Straight() => isFull ? straightFull : straightEmpty;
@@ -43,8 +43,8 @@ namespace Brarinix.Build
             if (count <= 1)
             {
                 tile = Straight();
-                if (e || w) rot = Rot4.R90;
-                else rot = Rot4.R0;
+                if (e || w) rot = Rotation4.R90;
+                else rot = Rotation4.R0;
                 return;
             }
 
@@ -54,17 +54,17 @@ namespace Brarinix.Build
                 if ((n && s) || (e && w))
                 {
                     tile = Straight();
-                    rot = (n && s) ? Rot4.R0 : Rot4.R90;
+                    rot = (n && s) ? Rotation4.R0 : Rotation4.R90;
                     return;
                 }
 
                 // Otherwise corner
                 tile = Corner();
 
-                if (s && e) rot = Rot4.R0;
-                else if (n && e) rot = Rot4.R90;
-                else if (n && w) rot = Rot4.R180;
-                else if (s && w) rot = Rot4.R270;
+                if (s && e) rot = Rotation4.R0;
+                else if (n && e) rot = Rotation4.R90;
+                else if (n && w) rot = Rotation4.R180;
+                else if (s && w) rot = Rotation4.R270;
 
                 return;
             }
@@ -76,17 +76,17 @@ namespace Brarinix.Build
                 // Which direction is MISSING?
                 // We rotate the same base T-tile to match.
 
-                if (!s) rot = Rot4.R0;   // e,n,w
-                else if (!e) rot = Rot4.R90;  // n,s,w
-                else if (!n) rot = Rot4.R180;  // e,w,s
-                else if (!w) rot = Rot4.R270;  // n,e,s
+                if (!s) rot = Rotation4.R0;   // e,n,w
+                else if (!e) rot = Rotation4.R90;  // n,s,w
+                else if (!n) rot = Rotation4.R180;  // e,w,s
+                else if (!w) rot = Rotation4.R270;  // n,e,s
 
                 return;
             }
 
             // 4
             tile = Cross();
-            rot = Rot4.R0;
+            rot = Rotation4.R0;
         }
     }
 }

@@ -113,7 +113,7 @@ namespace Brarinix.Sim
         baseCollapsePerDay = _baseCollapsePerDay;
         escalatedCollapsePerDay = _baseEscalatedCollapsePerDay;
 
-        _activeDifficulty = GameRunContext.Instance?.Config?.difficulty ?? DifficultyPreset.Normal;
+        _activeDifficulty = GameRunContext.Instance?.Config?.difficulty ?? DifficultyPreset.UnstableEarth;
         DifficultyTuning tuning = RunDifficulty.For(_activeDifficulty);
 
         baseCollapsePerDay = _baseCollapsePerDay * tuning.CollapseRateMultiplier;

@@ -80,7 +80,7 @@ namespace Brarinix.Sim
                     }
 
                     // PUMP
-                    if (item.throughput > 0 && item.waterPorts != WaterPorts.None)
+                    if (item.throughput > 0 && item.waterPorts != DirMask4.None)
                     {
                         anyPump = true;
                         budget += Mathf.Max(0f, item.throughput);

@@ -87,7 +87,7 @@ namespace Brarinix.UI
             if (cancelBlueprintButton) cancelBlueprintButton.gameObject.SetActive(hasBP);
             if (toggleDoorSealButton) toggleDoorSealButton.gameObject.SetActive(hasDoor);
 
-            bool hasSomething = cd.Type != TileType.Empty || cd.Object != ObjectType.None;
+            bool hasSomething = cd.Type != CellType.Empty || cd.Object != ObjectType.None;
             if (deconstructButton) deconstructButton.gameObject.SetActive(hasSomething && !hasBP);
 
             if (priorityRow) priorityRow.SetActive(hasBP);

@@ -15,6 +15,7 @@ namespace Brarinix.UI
         [SerializeField] private BuildController build;
         [SerializeField] private InspectorPanel inspector;
         [SerializeField] private ContextMenuUI contextMenu;
+        [SerializeField] private JobManager jobs;
 
         [Header("Crew Selection")]
         [SerializeField] private LayerMask pawnLayerMask;
@@ -31,6 +32,7 @@ namespace Brarinix.UI
         {
             if (inspector == null)
                 Debug.LogWarning("SelectionManager: InspectorPanel not assigned.");
+            contextMenu?.Initialise(build, this, jobs);
         }
 
         private void Update()

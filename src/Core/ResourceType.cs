@@ -1,0 +1,11 @@
+namespace Brarinix.Core
+{
+    public enum ResourceType
+    {
+        Alloys,
+        Electronics,
+        Substrate,
+        Fuel,
+        RawFood
+    }
+}

@@ -1,0 +1,11 @@
+namespace Brarinix.Sim
+{
+    public enum MissionFocus
+    {
+        Industrial,
+        Electronics,
+        Bio,
+        PersonnelExtraction,
+        FuelRaid
+    }
+}

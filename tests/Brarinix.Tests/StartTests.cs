@@ -1,0 +1,96 @@
+using System.Linq;
+using Brarinix.Core;
+using Brarinix.Core.Resources;
+using Brarinix.Grid;
+using Brarinix.Host;
+using Brarinix.Sim;
+using UnityEngine;
+
+namespace Brarinix.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void BootLoadsTheMainMenuWithTheRunContextInBoot()
+        {
+            Game.Boot();
+
+            Assert.Equal("MainMenu", PlayerLoop.ActiveScene);
+            Assert.Equal(RunPhase.Boot, GameRunContext.Instance.Phase);
+            Assert.Contains("Seed:", Commands.Show());
+        }
+
+        [Fact]
+        public void NewGameListsTheSeedsPoolThenStartsPhase1OnTheStarterFloor()
+        {
+            Game.Boot();
+            Game.Do("call NewGameMenu.SetSeed alpha");
+            var pool = CrewGenerator.GenerateStartPool(SeedUtil.HashToInt("alpha"), 0);
+            string shown = Commands.Show();
+            Assert.All(pool, c => Assert.Contains(c.name, shown));
+
+            Game.Do("call NewGameMenu.StartGame");
+            Commands.RunFrames(3);
+
+            Assert.Equal("Phase1", PlayerLoop.ActiveScene);
+            Assert.Equal(RunPhase.Phase1, GameRunContext.Instance.Phase);
+            Assert.Equal(SeedUtil.HashToInt("alpha"), GameRunContext.Instance.Config.seed);
+            var grid = Game.Get<Brarinix.Build.BuildController>().Grid;
+            Assert.Equal(49, grid.AllCellsInBounds().Count(c => grid.GetCell(c).Type == CellType.Floor));
+            Assert.Equal(600, Game.Get<ResourceWorld>().GetTotal(ResourceType.Alloys));
+        }
+
+        [Fact]
+        public void CrewPoolIsViableAndFollowsSeedAndReroll()
+        {
+            int seed = SeedUtil.HashToInt("alpha");
+            var a = CrewGenerator.GenerateStartPool(seed, 0);
+            var again = CrewGenerator.GenerateStartPool(seed, 0);
+            var rerolled = CrewGenerator.GenerateStartPool(seed, 1);
+
+            Assert.Equal(8, a.Count);
+            Assert.Equal(a.Select(c => c.name), again.Select(c => c.name));
+            Assert.NotEqual(a.Select(c => c.name), rerolled.Select(c => c.name));
+            foreach (var pool in new[] { a, rerolled, CrewGenerator.GenerateStartPool(SeedUtil.HashToInt("other"), 3) })
+            {
+                Assert.True(pool.Count(c => c.skills.construction >= 5) >= 2);
+                Assert.True(pool.Count(c => c.skills.engineering >= 5) >= 1);
+                Assert.True(pool.Count(c => c.skills.agriculture >= 5) >= 1);
+                Assert.True(pool.Count(c => c.skills.social >= 4) >= 1);
+            }
+        }
+
+        [Theory]
+        [InlineData(DifficultyPreset.StableOrbit, 900, 275)]
+        [InlineData(DifficultyPreset.CollapseImminent, 450, 92)]
+        public void DifficultyTunesTheBankAndTheStartingStacks(DifficultyPreset preset, int alloys, int fuel)
+        {
+            Game.StartNew("alpha", preset);
+
+            var bank = Game.Get<ResourceBank>();
+            var world = Game.Get<ResourceWorld>();
+            Assert.Equal(alloys, bank.Get(ResourceType.Alloys));
+            Assert.Equal(fuel, bank.Get(ResourceType.Fuel));
+            Assert.Equal(alloys, world.GetTotal(ResourceType.Alloys));
+            Assert.Equal(fuel, world.GetTotal(ResourceType.Fuel));
+            Assert.Equal(50, world.GetTotal(ResourceType.RawFood));
+        }
+
+        [Fact]
+        public void TimeControlsPauseAndChangeSpeed()
+        {
+            Game.StartNew();
+
+            Game.Do("click btnFaster");
+            Assert.Equal(2f, Time.timeScale);
+            Game.Do("click btnPause");
+            Assert.Equal(0f, Time.timeScale);
+            Commands.RunFrames(1);
+            Assert.Contains("txtSpeed: Paused", Commands.Show());
+            Game.Do("click btnSlower");
+            Assert.Equal(1f, Time.timeScale);
+            Commands.RunFrames(1);
+            Assert.Contains("txtSpeed: 1x", Commands.Show());
+        }
+    }
+}
