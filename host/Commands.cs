@@ -40,6 +40,8 @@ namespace Brarinix.Host
                     case "click": Click(string.Join(" ", parts.Skip(1))); break;
                     case "pick": Pick(parts[1], int.Parse(parts[2])); break;
                     case "key": Press(Keyboard.current.FindKey(parts[1]) ?? throw new ArgumentException($"unknown key {parts[1]}")); break;
+                    case "mouse" when parts[1] == "wheel": Wheel(float.Parse(parts[2], CultureInfo.InvariantCulture)); break;
+                    case "mouse" when parts[1] == "drag": Drag(parts.Skip(2).Select(int.Parse).ToArray()); break;
                     case "mouse": Mouse(parts[1], int.Parse(parts[2]), int.Parse(parts[3])); break;
                     case "show": Console.Write(Show()); break;
                     case "map": Console.Write(Map()); break;
@@ -91,8 +93,14 @@ namespace Brarinix.Host
 
         private static void Click(string name)
         {
-            var go = PlayerLoop.AllGameObjects().FirstOrDefault(g => g != null && g.activeInHierarchy && g.name == name && (g.GetComponent<Button>() != null || g.GetComponent<Toggle>() != null))
-                ?? PlayerLoop.AllGameObjects().FirstOrDefault(g => g != null && g.activeInHierarchy && g.GetComponent<Button>() != null && g.GetComponentInChildren<TMP_Text>()?.text == name)
+            // "Name#N" picks the N-th (from 1) of several objects so named.
+            int index = 1, hash = name.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out index)) name = name.Substring(0, hash);
+            else index = 1;
+            bool Clickable(GameObject g) => g != null && g.activeInHierarchy && (g.GetComponent<Button>() != null || g.GetComponent<Toggle>() != null);
+            var all = PlayerLoop.AllGameObjects().Where(Clickable).ToList();
+            var go = all.Where(g => g.name == name).Skip(index - 1).FirstOrDefault()
+                ?? all.Where(g => g.GetComponentInChildren<TMP_Text>()?.text == name).Skip(index - 1).FirstOrDefault()
                 ?? throw new ArgumentException($"no active button or toggle {name}");
             var toggle = go.GetComponent<Toggle>();
             if (toggle != null) toggle.isOn = !toggle.isOn;
@@ -114,12 +122,38 @@ namespace Brarinix.Host
             RunFrames(1);
         }
 
+        private static void PointAt(int x, int y)
+        {
+            var cam = Camera.main ?? throw new InvalidOperationException("no camera in this scene");
+            var screen = cam.WorldToScreenPoint(new Vector3(x + 0.5f, y + 0.5f, 0f));
+            UnityEngine.InputSystem.Mouse.current.position.SetValue(new Vector2(screen.x, screen.y));
+        }
+
+        private static void Wheel(float amount)
+        {
+            var scroll = UnityEngine.InputSystem.Mouse.current.scroll;
+            scroll.SetValue(new Vector2(0f, amount));
+            RunFrames(1);
+            scroll.SetValue(Vector2.zero);
+        }
+
+        /// <summary>Middle-button drag from one cell to another, a frame a step.</summary>
+        private static void Drag(int[] c)
+        {
+            var middle = UnityEngine.InputSystem.Mouse.current.middleButton;
+            PointAt(c[0], c[1]);
+            middle.SetPressed(true);
+            RunFrames(1);
+            PointAt(c[2], c[3]);
+            RunFrames(1);
+            middle.SetPressed(false);
+            RunFrames(1);
+        }
+
         private static void Mouse(string button, int x, int y)
         {
             var mouse = UnityEngine.InputSystem.Mouse.current;
-            var cam = Camera.main ?? throw new InvalidOperationException("no camera in this scene");
-            var screen = cam.WorldToScreenPoint(new Vector3(x + 0.5f, y + 0.5f, 0f));
-            mouse.position.SetValue(new Vector2(screen.x, screen.y));
+            PointAt(x, y);
             Press(button switch
             {
                 "left" => mouse.leftButton,
@@ -135,6 +169,10 @@ namespace Brarinix.Host
             foreach (var text in ActiveComponents().OfType<TMP_Text>())
                 if (!string.IsNullOrEmpty(text.text))
                     sb.AppendLine($"{text.gameObject.name}: {text.text}");
+            if (Camera.main != null)
+                sb.AppendLine($"camera: {Camera.main.transform.position.x:0.##},{Camera.main.transform.position.y:0.##} size {Camera.main.orthographicSize:0.#}");
+            foreach (var dd in ActiveComponents().OfType<TMP_Dropdown>().Where(d => d.options.Count > 0))
+                sb.AppendLine($"{dd.gameObject.name}: {string.Join(" | ", dd.options.Select((o, i) => i == dd.value ? $"[{i} {o.text}]" : $"{i} {o.text}"))}");
             return sb.ToString();
         }
 
@@ -150,7 +188,8 @@ namespace Brarinix.Host
                 foreach (var cell in tm.Cells)
                     if (tm.GetTile(cell) is TileBase tile) marks[cell] = Glyph(tile.name);
             foreach (var stack in ActiveComponents().OfType<ResourceStack>())
-                marks[stack.Cell] = '$';
+                if (!marks.TryGetValue(stack.Cell, out var under) || under == '.' || under == ',')
+                    marks[stack.Cell] = '$';
             foreach (var pawn in ActiveComponents().OfType<PawnAgent>())
                 marks[new Vector3Int(Mathf.FloorToInt(pawn.transform.position.x), Mathf.FloorToInt(pawn.transform.position.y), 0)] = '@';
             if (marks.Count == 0) return "(empty map)\n";

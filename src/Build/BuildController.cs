@@ -359,12 +359,14 @@ namespace Brarinix.Build
             NotifyGridChanged();
         }
 
-        /// <summary>Cells a pawn can stand on to work at the cell: the cell itself and its four neighbours.</summary>
+        /// <summary>Cells a pawn can stand on to work at the cell: the cell itself and its neighbours, diagonals last (a hull's corner).</summary>
         public List<Vector3Int> GetPotentialWorkCells(Vector3Int cell)
         {
             var result = new List<Vector3Int>();
             if (IsStandable(cell)) result.Add(cell);
             foreach (var d in Dirs)
+                if (IsStandable(cell + d)) result.Add(cell + d);
+            foreach (var d in new[] { new Vector3Int(1, 1, 0), new Vector3Int(1, -1, 0), new Vector3Int(-1, -1, 0), new Vector3Int(-1, 1, 0) })
                 if (IsStandable(cell + d)) result.Add(cell + d);
             return result;
         }
