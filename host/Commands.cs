@@ -79,6 +79,7 @@ namespace Brarinix.Host
 
         private static object Convert(string s, Type t)
         {
+            if (s == "null" && !t.IsValueType) return null;
             if (t == typeof(string)) return s == "\"\"" ? "" : s;
             if (t.IsEnum) return Enum.Parse(t, s, true);
             if (t == typeof(Vector3Int) || t == typeof(Vector3) || t == typeof(Vector2))

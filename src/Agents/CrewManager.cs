@@ -179,6 +179,19 @@ namespace Brarinix.Agents
             return Spawn(new CrewMember(data), cell);
         }
 
+        /// <summary>After a load: the saved members instead of a fresh crew, each with a pawn at its cell (hidden for the dead).</summary>
+        public void RestoreCrew(IEnumerable<(CrewMember member, Vector3Int cell)> crew, int totalDeaths)
+        {
+            _started = true;
+            TotalDeaths = totalDeaths;
+            foreach (var (member, cell) in crew)
+            {
+                var pawn = GetPawnFor(Spawn(member, cell));
+                pawn.PlaceAt(cell);
+                pawn.gameObject.SetActive(member.IsAlive);
+            }
+        }
+
         public void KillCrewMember(CrewMember crew, string reason)
         {
             if (!crew.IsAlive) return;

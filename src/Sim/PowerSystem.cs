@@ -255,41 +255,26 @@ namespace Brarinix.Sim
         {
             if (data == null) return;
 
-            CopyMap(_batteryCharge, data.powerBatteryCharge);
-            CopyMap(_deviceFuel, data.powerDeviceFuel);
-            CopyMap(_producedPool, data.powerProducedPool);
-            CopyMap(_producedInitial, data.powerProducedInitial);
-            CopyMap(_dischargeBudget, data.powerDischargeBudget);
-            CopyMap(_dischargeInitial, data.powerDischargeInitial);
+            WaterSystem.CopyMap(_batteryCharge, data.powerBatteryCharge);
+            WaterSystem.CopyMap(_deviceFuel, data.powerDeviceFuel);
+            WaterSystem.CopyMap(_producedPool, data.powerProducedPool);
+            WaterSystem.CopyMap(_producedInitial, data.powerProducedInitial);
+            WaterSystem.CopyMap(_dischargeBudget, data.powerDischargeBudget);
+            WaterSystem.CopyMap(_dischargeInitial, data.powerDischargeInitial);
         }
 
         public void ApplySaveState(SaveGameData data)
         {
             if (data == null) return;
 
-            LoadMap(data.powerBatteryCharge, _batteryCharge);
-            LoadMap(data.powerDeviceFuel, _deviceFuel);
-            LoadMap(data.powerProducedPool, _producedPool);
-            LoadMap(data.powerProducedInitial, _producedInitial);
-            LoadMap(data.powerDischargeBudget, _dischargeBudget);
-            LoadMap(data.powerDischargeInitial, _dischargeInitial);
+            WaterSystem.LoadMap(data.powerBatteryCharge, _batteryCharge);
+            WaterSystem.LoadMap(data.powerDeviceFuel, _deviceFuel);
+            WaterSystem.LoadMap(data.powerProducedPool, _producedPool);
+            WaterSystem.LoadMap(data.powerProducedInitial, _producedInitial);
+            WaterSystem.LoadMap(data.powerDischargeBudget, _dischargeBudget);
+            WaterSystem.LoadMap(data.powerDischargeInitial, _dischargeInitial);
 
             RebuildComponents();
-        }
-
-        private static void CopyMap(Dictionary<Vector3Int, float> src, List<SavedScalarCell> dst)
-        {
-            if (dst == null) return;
-            dst.Clear();
-            foreach (var kv in src)
-                dst.Add(new SavedScalarCell { cell = kv.Key, value = kv.Value });
-        }
-
-        private static void LoadMap(List<SavedScalarCell> src, Dictionary<Vector3Int, float> dst)
-        {
-            dst.Clear();
-            if (src == null) return;
-            for (int i = 0; i < src.Count; i++) dst[src[i].cell] = src[i].value;
         }
     }
 }

@@ -351,7 +351,7 @@ namespace Brarinix.Sim
             RebuildComponents();
         }
 
-        private static void CopyMap(Dictionary<Vector3Int, float> src, List<SavedScalarCell> dst)
+        internal static void CopyMap(Dictionary<Vector3Int, float> src, List<SavedScalarCell> dst)
         {
             if (dst == null) return;
             dst.Clear();
@@ -359,7 +359,7 @@ namespace Brarinix.Sim
                 dst.Add(new SavedScalarCell { cell = kv.Key, value = kv.Value });
         }
 
-        private static void LoadMap(List<SavedScalarCell> src, Dictionary<Vector3Int, float> dst)
+        internal static void LoadMap(List<SavedScalarCell> src, Dictionary<Vector3Int, float> dst)
         {
             dst.Clear();
             if (src == null) return;
