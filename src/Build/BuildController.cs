@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Brarinix.Core;
+using Brarinix.Core.Resources;
 using Brarinix.Grid;
 using Brarinix.Jobs;
 using Brarinix.Sim;
@@ -24,6 +25,7 @@ namespace Brarinix.Build
         [SerializeField] private JobManager jobs;
         [SerializeField] private OxygenSim oxygenSim;
         [SerializeField] private OverlayController overlay;
+        [SerializeField] private ResourceWorld resourceWorld;
 
         [Header("Tilemaps")]
         [SerializeField] private TileSetSO tileSet;
@@ -228,8 +230,21 @@ namespace Brarinix.Build
                 Grid.OverwriteCellData(cell, cd);
             }
 
+            MoveStackOffBlockedCell(cell);
             NotifyGridChanged();
             return true;
+        }
+
+        // Stacks lie on floor only: what a wall or a blocking object covers is moved to the floor around it, as far as there is room.
+        private void MoveStackOffBlockedCell(Vector3Int cell)
+        {
+            if (resourceWorld == null || IsStandable(cell) || !resourceWorld.TryGetStack(cell, out var stack) || stack == null) return;
+            int left = stack.Amount;
+            while (left > 0 && resourceWorld.TrySpawnNear(stack.Def, left, cell, 4, out int placed))
+            {
+                stack.Take(placed);
+                left -= placed;
+            }
         }
 
         public void CancelBlueprintAt(Vector3Int cell)

@@ -119,7 +119,14 @@ namespace Brarinix.Tests
             Assert.True(BuildCtl.Rooms[0].LeakEdges > 0);
             Assert.False(ShipEnclosureChecker.IsFullyEnclosed(Grid));
 
+            var world = Game.Get<Core.Resources.ResourceWorld>();
+            int alloys = world.GetTotal(Core.ResourceType.Alloys);
+            int Inside() => world.AllStacks().Where(st => st.Cell.x > 0 && st.Cell.x < 6 && st.Cell.y > 0 && st.Cell.y < 6).Sum(st => st.Amount);
+            int inside = Inside();
             WallInTheStarterFloor(withDoor: true);
+            Commands.RunFrames(1);
+            Assert.Equal(alloys, world.GetTotal(Core.ResourceType.Alloys));
+            Assert.True(Inside() > inside);
             var room = BuildCtl.Rooms[Grid.GetCell(C(3, 3)).RoomId];
             Assert.Equal((25, 1), (room.Volume, room.LeakEdges));
             Assert.Equal(-1, Grid.GetCell(C(3, 6)).RoomId);
