@@ -38,6 +38,31 @@ namespace Brarinix.Tests
             var grid = Game.Get<Brarinix.Build.BuildController>().Grid;
             Assert.Equal(49, grid.AllCellsInBounds().Count(c => grid.GetCell(c).Type == CellType.Floor));
             Assert.Equal(600, Game.Get<ResourceWorld>().GetTotal(ResourceType.Alloys));
+            Game.Run(0.5f);
+            shown = Commands.Show();
+            Assert.Contains("txtDay: Day 0/300", shown);
+            Assert.Contains("txtAlloys: 600", shown);
+            Assert.Contains("txtFood: 50", shown);
+            Assert.Contains("txtCrew: 8", shown);
+            Assert.Contains("txtHull: LEAKING", shown);
+        }
+
+        [Fact]
+        public void DaysAdvanceRaiseTheCollapseFasterAfterEscalationAndForceTheLaunch()
+        {
+            Game.StartNew();
+            var phase = Game.Get<Phase1Manager>();
+            Game.Run(18.5f);
+            Assert.Equal(1, phase.Day);
+            Assert.Equal(0.002f, phase.CollapseLevel, 4);
+
+            phase.ApplySaveState(299, 0.5f);
+            Game.Run(18.5f);
+            Assert.Equal(300, phase.Day);
+            Assert.Equal(0.51f, phase.CollapseLevel, 4);
+            Game.Run(1f);
+            Assert.Contains("txtLaunchType: FORCED", Commands.Show());
+            Assert.Equal(0f, Time.timeScale);
         }
 
         [Fact]

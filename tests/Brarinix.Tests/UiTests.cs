@@ -92,5 +92,59 @@ namespace Brarinix.Tests
             Game.Do("mouse left 2 3");
             Assert.Equal(0, zones.GetMask(cell));
         }
+
+        [Fact]
+        public void TheCameraPansZoomsDragsAndStaysInsideTheGrid()
+        {
+            Game.StartNew();
+            var cam = Camera.main;
+            var ppc = cam.GetComponent<UnityEngine.U2D.PixelPerfectCamera>();
+            float x = cam.transform.position.x;
+
+            Game.Do("key d");
+            Assert.True(cam.transform.position.x > x);
+            int ppu = ppc.assetsPPU;
+            Game.Do("mouse wheel 1");
+            Assert.True(ppc.assetsPPU > ppu);
+            float y = cam.transform.position.y;
+            Game.Do("mouse drag 20 15 20 10");
+            Assert.True(cam.transform.position.y > y);
+
+            Game.Do("call CameraController2D.SnapTo 500,500");
+            Assert.Equal(80f - cam.orthographicSize, cam.transform.position.y, 3);
+            Assert.Equal(80f - cam.orthographicSize * cam.aspect, cam.transform.position.x, 3);
+        }
+
+        [Fact]
+        public void TooltipsShowTheirTextWhileHovered()
+        {
+            Game.StartNew();
+            Game.Do("call TooltipTriggerUI.OnPointerEnter null");
+            Assert.Contains("label: Build: place structures on the grid", Commands.Show());
+            Game.Do("call TooltipTriggerUI.OnPointerExit null");
+            Assert.DoesNotContain("label:", Commands.Show());
+        }
+
+        [Fact]
+        public void TheInGameMenuClosesOnEscapeOrAClickOutside()
+        {
+            Game.StartNew();
+            Game.Do("call MainMenu.OpenMenu");
+            Game.Run(0.2f);
+            Assert.Contains("Label: Save", Commands.Show());
+            Game.Do("key escape");
+            Assert.DoesNotContain("Label: Save", Commands.Show());
+
+            Game.Do("call MainMenu.OpenMenu");
+            Game.Run(0.2f);
+            Game.Do("mouse left 3 3");
+            Assert.DoesNotContain("Label: Save", Commands.Show());
+
+            Game.Do("call MainMenu.OpenMenu");
+            Game.Run(0.2f);
+            Game.Do("click Main Menu");
+            Commands.RunFrames(1);
+            Assert.Equal("MainMenu", PlayerLoop.ActiveScene);
+        }
     }
 }
