@@ -38,7 +38,6 @@ namespace Brarinix.Agents
         private int _reserved;
 
         public CrewMember CrewData { get; private set; }
-        public JobTask CurrentTask => _task;
 
         private int PawnId => gameObject.GetInstanceID();
         private bool CanWork => CrewData.IsAlive && !CrewData.IsOnMission && Time.time >= CrewData.BreakUntil;

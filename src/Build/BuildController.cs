@@ -49,8 +49,6 @@ namespace Brarinix.Build
 
         public GridData Grid { get; private set; }
         public UtilityGridData UtilityGrid { get; private set; }
-        public BuildItemSO ActiveItem => _activeItem;
-        public IReadOnlyDictionary<int, RoomData> Rooms => _rooms;
 
         private void Awake()
         {

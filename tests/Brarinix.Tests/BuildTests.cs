@@ -15,6 +15,7 @@ namespace Brarinix.Tests
         private static Vector3Int C(int x, int y) => new Vector3Int(x, y, 0);
         private static BuildController BuildCtl => Game.Get<BuildController>();
         private static GridData Grid => BuildCtl.Grid;
+        private static System.Collections.Generic.IReadOnlyDictionary<int, RoomData> Rooms => Game.Get<OxygenSim>().Rooms;
         private static void Build(string id, int x, int y) => WorldTests.Build(id, x, y);
         private static JobTask TaskAt(Vector3Int cell) => Game.Get<JobManager>().Tasks.SingleOrDefault(t => t.Cell == cell && t.IsOpen);
         private static string TileAt(string tilemap, Vector3Int cell) =>
@@ -116,7 +117,7 @@ namespace Brarinix.Tests
         public void EnclosedFloorFormsAPressurisedRoomThatLeaksThroughAnOpenDoor()
         {
             Game.StartNew();
-            Assert.True(BuildCtl.Rooms[0].LeakEdges > 0);
+            Assert.True(Rooms[0].LeakEdges > 0);
             Assert.False(ShipEnclosureChecker.IsFullyEnclosed(Grid));
 
             var world = Game.Get<Core.Resources.ResourceWorld>();
@@ -127,14 +128,14 @@ namespace Brarinix.Tests
             Commands.RunFrames(1);
             Assert.Equal(alloys, world.GetTotal(Core.ResourceType.Alloys));
             Assert.True(Inside() > inside);
-            var room = BuildCtl.Rooms[Grid.GetCell(C(3, 3)).RoomId];
+            var room = Rooms[Grid.GetCell(C(3, 3)).RoomId];
             Assert.Equal((25, 1), (room.Volume, room.LeakEdges));
             Assert.Equal(-1, Grid.GetCell(C(3, 6)).RoomId);
             Assert.False(ShipEnclosureChecker.IsFullyEnclosed(Grid));
 
             Game.Do("mouse right 3 6");
             Game.Do("click toggleDoorSealButton");
-            room = BuildCtl.Rooms[Grid.GetCell(C(3, 3)).RoomId];
+            room = Rooms[Grid.GetCell(C(3, 3)).RoomId];
             Assert.Equal((0, 25f), (room.LeakEdges, room.Oxygen));
             Assert.True(ShipEnclosureChecker.IsFullyEnclosed(Grid));
             Game.Run(1f);
@@ -142,7 +143,7 @@ namespace Brarinix.Tests
 
             room.Oxygen = 10f;
             BuildCtl.NotifyGridChanged();
-            Assert.Equal(0.4f, BuildCtl.Rooms[Grid.GetCell(C(3, 3)).RoomId].OxygenPerTile, 3);
+            Assert.Equal(0.4f, Rooms[Grid.GetCell(C(3, 3)).RoomId].OxygenPerTile, 3);
         }
 
         [Fact]
@@ -154,7 +155,7 @@ namespace Brarinix.Tests
                 if (x != 3) Build("Wall", x, 3);
             Build("Door", 3, 3);
 
-            var rooms = BuildCtl.Rooms.ToDictionary(kv => kv.Key, kv => kv.Value);
+            var rooms = Rooms.ToDictionary(kv => kv.Key, kv => kv.Value);
             int below = Grid.GetCell(C(3, 2)).RoomId, above = Grid.GetCell(C(3, 4)).RoomId;
             Assert.NotEqual(below, above);
             Assert.Contains(above, RoomAdjacency.BuildAdjacency(Grid, rooms)[below]);
@@ -164,7 +165,7 @@ namespace Brarinix.Tests
             Assert.True(rooms[below].Oxygen > 0f);
 
             BuildCtl.ToggleDoorAt(C(3, 3));
-            Assert.Empty(RoomAdjacency.BuildAdjacency(Grid, BuildCtl.Rooms.ToDictionary(kv => kv.Key, kv => kv.Value)));
+            Assert.Empty(RoomAdjacency.BuildAdjacency(Grid, Rooms.ToDictionary(kv => kv.Key, kv => kv.Value)));
         }
 
         [Fact]

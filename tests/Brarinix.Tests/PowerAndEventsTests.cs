@@ -262,10 +262,10 @@ namespace Brarinix.Tests
             Game.Run(1);
 
             var labels = Game.Get<RoomOxygenLabels>().GetComponentsInChildren<TextMeshPro>();
-            Assert.Equal(Build.Rooms.Count, labels.Length);
+            Assert.Equal(Game.Get<OxygenSim>().Rooms.Count, labels.Length);
             Assert.Equal(2, labels.Length);
             string shown = Commands.Show();
-            foreach (var room in Build.Rooms.Values)
+            foreach (var room in Game.Get<OxygenSim>().Rooms.Values)
                 Assert.Contains($"O2 {room.OxygenPerTile * 100f:0}%", shown);
             Assert.Contains(labels, l => l.transform.position == new Vector3(11f, 11f, 0f));
 
