@@ -104,7 +104,7 @@ namespace Brarinix.Agents
         {
             var task = _task;
             Interrupt();
-            task.SleepUntil = Time.time + unreachableSleepSeconds;
+            task.SleepUntil[PawnId] = Time.time + unreachableSleepSeconds;
             _label.Show(message, failColor);
         }
 
@@ -129,7 +129,7 @@ namespace Brarinix.Agents
             {
                 int need = m.Value - _inventory.Get(m.Key);
                 if (need <= 0) continue;
-                if (!_world.TryFindNearestStack(_agent.Cell, m.Key, 1, out var stack))
+                if (!_world.TryFindNearestStack(_agent.Cell, m.Key, 1, out var stack, s => _agent.FindPath(_agent.Cell, PickupCells(s.Cell).Contains) != null))
                 {
                     Fail($"No {m.Key}");
                     return;
@@ -181,8 +181,12 @@ namespace Brarinix.Agents
                     _label.Show("Failed!", failColor);
                     return;
                 }
+                if (!_build.CompleteBlueprint(task.Cell))
+                {
+                    Fail("No room for the stack");
+                    return;
+                }
                 foreach (var m in task.Materials) _inventory.Remove(m.Key, m.Value);
-                _build.CompleteBlueprint(task.Cell);
                 _label.Show("Built", doneColor);
             }
             else if (task.Type == TaskType.Deconstruct)
@@ -209,6 +213,7 @@ namespace Brarinix.Agents
             switch (task.Type)
             {
                 case TaskType.PlantCrop:
+                    if (_crops.Get(cd.HydroCropId) == null) break;
                     cd.HydroPlanted = true;
                     ResetGrowth(ref cd, GrowthStage.Seed);
                     cd.HydroNeedsPlanting = false;

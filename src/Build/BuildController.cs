@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Brarinix.Core;
 using Brarinix.Core.Resources;
 using Brarinix.Grid;
@@ -26,6 +27,7 @@ namespace Brarinix.Build
         [SerializeField] private OxygenSim oxygenSim;
         [SerializeField] private OverlayController overlay;
         [SerializeField] private ResourceWorld resourceWorld;
+        [SerializeField] private DockTabsUI dockTabs;         // so we only place while the Build tab is active
 
         [Header("Tilemaps")]
         [SerializeField] private TileSetSO tileSet;
@@ -68,6 +70,7 @@ namespace Brarinix.Build
         private void Update()
         {
             if (_activeItem == null || Mouse.current == null || !Mouse.current.leftButton.wasPressedThisFrame) return;
+            if (dockTabs == null || dockTabs.Current != DockTab.Build) return;
             if (UnityEngine.EventSystems.EventSystem.current != null && UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject()) return;
             if (Camera.main == null || gridLayout == null) return;
 
@@ -135,7 +138,7 @@ namespace Brarinix.Build
         {
             if (!Grid.IsInsideBounds(cell)) return false;
             var cd = Grid.GetCell(cell);
-            if (cd.HasBlueprint) return false;
+            if (cd.HasBlueprint || UnderBlueprint(cell)) return false;
 
             if (item.isUtility && item.isConduit)
             {
@@ -158,7 +161,7 @@ namespace Brarinix.Build
                 {
                     if (!Grid.IsInsideBounds(c)) return false;
                     var f = Grid.GetCell(c);
-                    if (f.Type != CellType.Floor || f.Object != ObjectType.None || (c != cell && f.HasBlueprint)) return false;
+                    if (f.Type != CellType.Floor || f.Object != ObjectType.None || f.HasBlueprint || UnderBlueprint(c)) return false;
                 }
                 return true;
             }
@@ -167,9 +170,20 @@ namespace Brarinix.Build
             {
                 CellType.Scaffold => cd.Type == CellType.Empty,
                 CellType.Floor => cd.Type == CellType.Empty || cd.Type == CellType.Scaffold,
-                CellType.Wall => cd.Type == CellType.Empty || cd.Type == CellType.Scaffold || (cd.Type == CellType.Floor && cd.Object == ObjectType.None),
+                CellType.Wall => cd.Type == CellType.Empty || cd.Type == CellType.Scaffold || (cd.Type == CellType.Floor && cd.Object == ObjectType.None && !UtilityGrid.GetCell(cell).hasDevice),
                 _ => false
             };
+        }
+
+        /// <summary>True when a blueprint's footprint (every cell of an object) covers the cell.</summary>
+        private bool UnderBlueprint(Vector3Int cell)
+        {
+            foreach (var anchor in _tasks.Keys)
+            {
+                var item = FindBuildItemById(Grid.GetCell(anchor).BlueprintItemId);
+                if (item != null && Footprint(anchor, item).Contains(cell)) return true;
+            }
+            return false;
         }
 
         private static IEnumerable<Vector3Int> Footprint(Vector3Int anchor, BuildItemSO item)
@@ -186,6 +200,8 @@ namespace Brarinix.Build
             var cd = Grid.GetCell(cell);
             if (!cd.HasBlueprint) return false;
             var item = FindBuildItemById(cd.BlueprintItemId);
+            if (item != null && (item.placeObjectType != ObjectType.None ? item.blocksWalkability : item.placeCellType == CellType.Wall)
+                && !MoveStackOffBlockedCell(cell)) return false;
             cd.HasBlueprint = false;
             cd.BlueprintItemId = null;
             Grid.OverwriteCellData(cell, cd);
@@ -228,21 +244,31 @@ namespace Brarinix.Build
                 Grid.OverwriteCellData(cell, cd);
             }
 
-            MoveStackOffBlockedCell(cell);
             NotifyGridChanged();
             return true;
         }
 
-        // Stacks lie on floor only: what a wall or a blocking object covers is moved to the floor around it, as far as there is room.
-        private void MoveStackOffBlockedCell(Vector3Int cell)
+        // Stacks lie on floor or scaffold only: what a wall or a blocking object will cover moves to the nearest cells,
+        // anywhere on the grid, that a pawn can stand on and that can take it. False, moving nothing, where there is no room for all of it.
+        private bool MoveStackOffBlockedCell(Vector3Int cell)
         {
-            if (resourceWorld == null || IsStandable(cell) || !resourceWorld.TryGetStack(cell, out var stack) || stack == null) return;
+            if (resourceWorld == null || !resourceWorld.TryGetStack(cell, out var stack) || stack == null) return true;
+            var def = stack.Def;
+            var targets = Grid.AllCellsInBounds().Where(c => c != cell && IsStandable(c) && resourceWorld.CanAccept(def, 1, c))
+                .OrderBy(c => Mathf.Abs(c.x - cell.x) + Mathf.Abs(c.y - cell.y)).ToList();
+            int room = 0;
+            foreach (var c in targets)
+                room += resourceWorld.TryGetStack(c, out var there) ? there.Def.stackLimit - there.Amount : def.stackable ? def.stackLimit : 1;
+            if (room < stack.Amount) return false;
+
             int left = stack.Amount;
-            while (left > 0 && resourceWorld.TrySpawnNear(stack.Def, left, cell, 4, out int placed))
+            for (int i = 0; left > 0; i++)
             {
+                resourceWorld.TrySpawn(def, left, targets[i], out int placed);
                 stack.Take(placed);
                 left -= placed;
             }
+            return true;
         }
 
         public void CancelBlueprintAt(Vector3Int cell)

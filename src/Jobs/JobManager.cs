@@ -31,7 +31,7 @@ namespace Brarinix.Jobs
         {
             foreach (var t in _tasks)
                 if (Mathf.Abs(t.Cell.x - cell.x) <= radius && Mathf.Abs(t.Cell.y - cell.y) <= radius)
-                    t.SleepUntil = 0f;
+                    t.SleepUntil.Clear();
         }
 
         /// <summary>The best task this pawn may take (highest priority, then nearest), now held by it; null if none.</summary>
@@ -41,7 +41,7 @@ namespace Brarinix.Jobs
             int bestDistance = 0;
             foreach (var t in _tasks)
             {
-                if (!t.IsOpen || t.SleepUntil > Time.time) continue;
+                if (!t.IsOpen || (t.SleepUntil.TryGetValue(pawnId, out var until) && until > Time.time)) continue;
                 if (t.HolderPawnId != 0 && t.HolderPawnId != pawnId) continue;
                 if (t.IsPersonal && t.OwnerPawnId != pawnId) continue;
                 if (t.RequiredSkill > SkillFor(t.Type, crew)) continue;

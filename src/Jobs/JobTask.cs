@@ -33,7 +33,8 @@ namespace Brarinix.Jobs
         /// <summary>Instance id of the holding pawn's GameObject; 0 = free (Unity ids are never 0, and may be negative).</summary>
         public int HolderPawnId { get; set; }
         public float Progress { get; set; }
-        public float SleepUntil { get; set; }
+        /// <summary>Per pawn id: the time until which that pawn, which could not reach or supply the task, leaves it.</summary>
+        public Dictionary<int, float> SleepUntil { get; } = new Dictionary<int, float>();
         public bool Cancelled { get; private set; }
         public bool IsComplete { get; private set; }
 

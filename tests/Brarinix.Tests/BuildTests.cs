@@ -1,4 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
+using Brarinix.Core;
+using Brarinix.Core.Resources;
+using Brarinix.Save;
 using Brarinix.Build;
 using Brarinix.Grid;
 using Brarinix.Host;
@@ -21,14 +25,15 @@ namespace Brarinix.Tests
         private static string TileAt(string tilemap, Vector3Int cell) =>
             PlayerLoop.AllGameObjects().First(g => g != null && g.name == tilemap).GetComponent<Tilemap>().GetTile(cell)?.name;
 
-        /// <summary>Walls on the starter floor's outer ring leave a 5×5 room inside; the door goes at (3,6).</summary>
+        /// <summary>Walls on the starter floor's left and bottom rows and just outside its other two sides leave a 6×6 room
+        /// (1..6) whose stacks have room; the door goes at (3,0).</summary>
         private static void WallInTheStarterFloor(bool withDoor)
         {
-            for (int i = 0; i < 7; i++)
-                foreach (var c in new[] { C(i, 0), C(i, 6), C(0, i), C(6, i) }.Distinct())
-                    if (Grid.GetCell(c).Type == CellType.Floor && !(withDoor && c == C(3, 6)))
+            for (int i = 0; i < 8; i++)
+                foreach (var c in new[] { C(i, 0), C(i, 7), C(0, i), C(7, i) }.Distinct())
+                    if (Grid.GetCell(c).Type != CellType.Wall && !(withDoor && c == C(3, 0)))
                         Build("Wall", c.x, c.y);
-            if (withDoor) Build("Door", 3, 6);
+            if (withDoor) Build("Door", 3, 0);
         }
 
         [Fact]
@@ -49,6 +54,9 @@ namespace Brarinix.Tests
             Assert.Equal(2, TaskAt(C(3, 7)).Materials[Core.ResourceType.Alloys]);
             Assert.Equal("Blueprint", TileAt("blueprintTilemap", C(3, 7)));
             Assert.Equal(2, Game.Get<JobManager>().Tasks.Count(t => t.IsOpen && t.Type == TaskType.BuildWall));
+            Game.Do("call DockTabsUI.SetTab 2");
+            Game.Do("mouse left 5 7");
+            Assert.Null(TaskAt(C(5, 7)));
 
             Assert.True(BuildCtl.CompleteBlueprint(C(3, 7)));
             Assert.True(BuildCtl.CompleteBlueprint(C(4, 7)));
@@ -122,28 +130,28 @@ namespace Brarinix.Tests
 
             var world = Game.Get<Core.Resources.ResourceWorld>();
             int alloys = world.GetTotal(Core.ResourceType.Alloys);
-            int Inside() => world.AllStacks().Where(st => st.Cell.x > 0 && st.Cell.x < 6 && st.Cell.y > 0 && st.Cell.y < 6).Sum(st => st.Amount);
+            int Inside() => world.AllStacks().Where(st => st.Cell.x > 0 && st.Cell.y > 0).Sum(st => st.Amount);
             int inside = Inside();
             WallInTheStarterFloor(withDoor: true);
             Commands.RunFrames(1);
             Assert.Equal(alloys, world.GetTotal(Core.ResourceType.Alloys));
             Assert.True(Inside() > inside);
             var room = Rooms[Grid.GetCell(C(3, 3)).RoomId];
-            Assert.Equal((25, 1), (room.Volume, room.LeakEdges));
-            Assert.Equal(-1, Grid.GetCell(C(3, 6)).RoomId);
+            Assert.Equal((36, 1), (room.Volume, room.LeakEdges));
+            Assert.Equal(-1, Grid.GetCell(C(3, 0)).RoomId);
             Assert.False(ShipEnclosureChecker.IsFullyEnclosed(Grid));
 
-            Game.Do("mouse right 3 6");
+            Game.Do("mouse right 3 0");
             Game.Do("click toggleDoorSealButton");
             room = Rooms[Grid.GetCell(C(3, 3)).RoomId];
-            Assert.Equal((0, 25f), (room.LeakEdges, room.Oxygen));
+            Assert.Equal((0, 36f), (room.LeakEdges, room.Oxygen));
             Assert.True(ShipEnclosureChecker.IsFullyEnclosed(Grid));
             Game.Run(1f);
             Assert.Contains("txtHull: SEALED", Commands.Show());
 
             room.Oxygen = 10f;
             BuildCtl.NotifyGridChanged();
-            Assert.Equal(0.4f, Rooms[Grid.GetCell(C(3, 3)).RoomId].OxygenPerTile, 3);
+            Assert.Equal(10f / 36f, Rooms[Grid.GetCell(C(3, 3)).RoomId].OxygenPerTile, 3);
         }
 
         [Fact]
@@ -151,7 +159,7 @@ namespace Brarinix.Tests
         {
             Game.StartNew();
             WallInTheStarterFloor(withDoor: false);
-            for (int x = 1; x < 6; x++)
+            for (int x = 1; x < 7; x++)
                 if (x != 3) Build("Wall", x, 3);
             Build("Door", 3, 3);
 
@@ -219,7 +227,9 @@ namespace Brarinix.Tests
             Assert.False(Can("Bed", 2, 6));
             Build("Reactor", 2, 2);
             Build("Wire", 2, 2);
-            Assert.False(Can("Battery", 2, 2));
+            Assert.False(Can("Battery", 2, 2) || Can("Wall", 2, 2));
+            Assert.True(BuildCtl.TryPlaceBlueprint(C(4, 4), BuildCtl.FindBuildItemById("Bed"), 3, -1));
+            Assert.False(Can("Wall", 4, 5));
 
             BuildCtl.CompleteDeconstruct(C(1, 6));
             Assert.Equal(ObjectType.None, Grid.GetCell(C(1, 5)).Object);
@@ -228,6 +238,31 @@ namespace Brarinix.Tests
             BuildCtl.CompleteDeconstruct(C(2, 2));
             Assert.False(BuildCtl.UtilityGrid.GetCell(C(2, 2)).AnyUtility);
             Assert.Equal(CellType.Floor, Grid.GetCell(C(2, 2)).Type);
+        }
+
+        [Fact]
+        public void AWallOrBlockingObjectMovesTheStackItCoversToTheNearestCellWithRoomOrWaitsForRoom()
+        {
+            Game.StartNew();
+            var world = Game.Get<ResourceWorld>();
+            world.ApplySaveState(new List<SavedResourceStack> { new SavedResourceStack { type = ResourceType.Alloys, amount = 10, cell = C(1, 1) } });
+            Build("Engine", 1, 1);
+            Commands.RunFrames(1);
+            var moved = world.AllStacks().Single().Cell;
+            Assert.Equal(1, Mathf.Abs(moved.x - 1) + Mathf.Abs(moved.y - 1));
+
+            void Set(Vector3Int c, CellType type) { var cd = CellData.CreateEmpty(); cd.Type = type; Grid.OverwriteCellData(c, cd); }
+            for (int x = 0; x < 7; x++)
+                for (int y = 0; y < 7; y++)
+                    if (C(x, y) != moved) Set(C(x, y), CellType.Wall);
+            Assert.True(BuildCtl.TryPlaceBlueprint(moved, BuildCtl.FindBuildItemById("Wall"), 3, -1));
+            Assert.False(BuildCtl.CompleteBlueprint(moved));
+            Assert.True(Grid.GetCell(moved).HasBlueprint && world.HasStack(moved));
+
+            Set(C(6, 6), CellType.Floor);
+            Assert.True(BuildCtl.CompleteBlueprint(moved));
+            Commands.RunFrames(1);
+            Assert.Equal((C(6, 6), 10), (world.AllStacks().Single().Cell, world.GetTotal(ResourceType.Alloys)));
         }
 
         [Fact]

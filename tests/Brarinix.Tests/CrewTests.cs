@@ -7,6 +7,7 @@ using Brarinix.Core;
 using Brarinix.Core.Resources;
 using Brarinix.Grid;
 using Brarinix.Jobs;
+using Brarinix.Save;
 using Brarinix.Sim;
 using Brarinix.Zones;
 using TMPro;
@@ -34,6 +35,12 @@ namespace Brarinix.Tests
         private static void PlaceObject(Vector3Int cell, ObjectType type, string itemId = null, bool blocksWalk = false) =>
             Edit(cell, cd => { cd.Object = type; cd.ObjectItemId = itemId; cd.ObjectBlocksWalk = blocksWalk; return cd; });
 
+        /// <summary>Walls off the starter floor's corner cell (0,0): a pocket that no pawn can enter or leave.</summary>
+        private static void WallOffTheCorner()
+        {
+            foreach (var c in new[] { C(1, 0), C(0, 1), C(1, 1) }) Edit(c, cd => { cd.Type = CellType.Wall; return cd; });
+        }
+
         private static void PlaceWallBlueprints(params Vector3Int[] cells)
         {
             Game.Do("call DockTabsUI.SetTab 0");
@@ -46,6 +53,13 @@ namespace Brarinix.Tests
         public void WallBlueprintsAreBuiltByPawnsFromHauledAlloys()
         {
             Game.StartNew();
+            WallOffTheCorner();
+            World.ApplySaveState(new List<SavedResourceStack>
+            {
+                new SavedResourceStack { type = ResourceType.Alloys, amount = 10, cell = C(0, 0) },
+                new SavedResourceStack { type = ResourceType.Alloys, amount = 10, cell = C(6, 6) }
+            });
+            foreach (var r in Crew.CrewRuntime) r.Pawn.PlaceAt(C(0, 2));
             int alloys = World.GetTotal(ResourceType.Alloys);
 
             PlaceWallBlueprints(C(7, 3), C(7, 4));
@@ -84,6 +98,12 @@ namespace Brarinix.Tests
             var bay = C(1, 1);
             PlaceObject(bay, ObjectType.Hydroponics);
             Game.Do("call SelectionManager.SelectCell 1,1");
+            Game.Do("pick hydroCropDropdown 1");
+            Game.Do("click hydroSetCropButton");
+            Game.Do("pick hydroCropDropdown 0");
+            Game.Do("click hydroSetCropButton");
+            Game.Run(5);
+            Assert.False(Cell(bay).HydroPlanted);
             Game.Do("pick hydroCropDropdown 1");
             Game.Do("click hydroSetCropButton");
             Game.Run(5);
@@ -207,21 +227,27 @@ namespace Brarinix.Tests
         }
 
         [Fact]
-        public void AnUnreachableTaskSleepsAndTheFloatingLabelSaysSoThenFades()
+        public void ATaskSleepsForThePawnThatCannotReachItTheFloatingLabelSaysSoAndAnotherPawnBuildsIt()
         {
             Game.StartNew();
-            PlaceWallBlueprints(C(12, 9));
+            WallOffTheCorner();
+            var shutIn = Crew.CrewRuntime[0];
+            shutIn.Pawn.PlaceAt(C(0, 0));
+            Build.TryPlaceBlueprint(C(7, 3), Build.FindBuildItemById("Wall"), 3, -1);
             var task = Jobs.Tasks.Single();
+            Assert.Same(task, Jobs.RequestTask(Id(shutIn), shutIn.Data, C(0, 0)));
             Game.Run(0.1f);
 
-            Assert.True(task.SleepUntil > Time.time);
-            Assert.Equal(0, task.HolderPawnId);
+            Assert.True(task.SleepUntil[Id(shutIn)] > Time.time);
+            Assert.NotEqual(Id(shutIn), task.HolderPawnId);
             Assert.Contains("FloatLabelUI: Can't reach", Commands.Show());
             var label = UnityEngine.PlayerLoop.AllGameObjects().Single(g => g.activeInHierarchy && g.name == "FloatLabelUI").GetComponent<TextMeshProUGUI>();
             Game.Run(0.8f);
             Assert.InRange(label.color.a, 0.1f, 0.9f);
             Game.Run(1f);
             Assert.DoesNotContain("Can't reach", Commands.Show());
+            Game.Run(4f);
+            Assert.Equal(CellType.Wall, Cell(C(7, 3)).Type);
         }
 
         [Fact]
@@ -266,14 +292,14 @@ namespace Brarinix.Tests
             plant.Complete();
 
             build.Cancel();
-            var asleep = new JobTask(TaskType.Deconstruct, cell, null, 1) { SleepUntil = Time.time + 10f };
-            var far = new JobTask(TaskType.Deconstruct, cell + C(5, 0), null, 1) { SleepUntil = Time.time + 10f };
+            var asleep = new JobTask(TaskType.Deconstruct, cell, null, 1) { SleepUntil = { [Id(other)] = Time.time + 10f } };
+            var far = new JobTask(TaskType.Deconstruct, cell + C(5, 0), null, 1) { SleepUntil = { [Id(other)] = Time.time + 10f } };
             Jobs.AddTask(asleep);
             Jobs.AddTask(far);
             Assert.Null(Jobs.RequestTask(Id(other), other.Data, cell));
             Jobs.WakeTasksNear(cell, 2);
             Assert.Same(asleep, Jobs.RequestTask(Id(other), other.Data, cell));
-            Assert.True(far.SleepUntil > Time.time);
+            Assert.True(far.SleepUntil[Id(other)] > Time.time);
         }
 
         [Fact]

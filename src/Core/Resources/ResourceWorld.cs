@@ -46,7 +46,7 @@ namespace Brarinix.Core.Resources
 
         public bool TryGetStack(Vector3Int cell, out ResourceStack stack) => _stackAt.TryGetValue(cell, out stack);
         
-        public bool TryFindNearestStack(Vector3Int from, ResourceType type, int minUnits, out ResourceStack stack)
+        public bool TryFindNearestStack(Vector3Int from, ResourceType type, int minUnits, out ResourceStack stack, System.Func<ResourceStack, bool> accept = null)
         {
             stack = null;
             int best = int.MaxValue;
@@ -59,7 +59,7 @@ namespace Brarinix.Core.Resources
                 if (s.AvailableUnits < minUnits) continue;
 
                 int d = Mathf.Abs(kv.Key.x - from.x) + Mathf.Abs(kv.Key.y - from.y);
-                if (d < best)
+                if (d < best && (accept == null || accept(s)))
                 {
                     best = d;
                     stack = s;
