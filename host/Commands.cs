@@ -8,6 +8,7 @@ using System.Text;
 using Brarinix.Agents;
 using Brarinix.Build;
 using Brarinix.Core.Resources;
+using Brarinix.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -103,6 +104,7 @@ namespace Brarinix.Host
             var go = all.Where(g => g.name == name).Skip(index - 1).FirstOrDefault()
                 ?? all.Where(g => g.GetComponentInChildren<TMP_Text>()?.text == name).Skip(index - 1).FirstOrDefault()
                 ?? throw new ArgumentException($"no active button or toggle {name}");
+            if (!go.GetComponent<Selectable>().interactable) throw new ArgumentException($"{name} is not interactable");
             var toggle = go.GetComponent<Toggle>();
             if (toggle != null) toggle.isOn = !toggle.isOn;
             else go.GetComponent<Button>().onClick.Invoke();
@@ -172,6 +174,14 @@ namespace Brarinix.Host
                     sb.AppendLine($"{text.gameObject.name}: {text.text}");
             if (Camera.main != null)
                 sb.AppendLine($"camera: {Camera.main.transform.position.x:0.##},{Camera.main.transform.position.y:0.##} size {Camera.main.orthographicSize:0.#}");
+            foreach (var tip in ActiveComponents().OfType<TooltipUI>().Select(t => t.transform.Find("root")).Where(r => r != null && r.gameObject.activeInHierarchy))
+            {
+                var world = Camera.main.ScreenToWorldPoint(tip.position);
+                sb.AppendLine($"tooltip: at {tip.position.x:0},{tip.position.y:0}, over cell {Mathf.FloorToInt(world.x)},{Mathf.FloorToInt(world.y)}");
+            }
+            int pin = 0;
+            foreach (var b in ActiveComponents().OfType<Button>().Where(b => b.name == "missionPin(Clone)"))
+                sb.AppendLine($"{b.name}#{++pin}: at {b.transform.localPosition.x:0},{b.transform.localPosition.y:0}");
             foreach (var dd in ActiveComponents().OfType<TMP_Dropdown>().Where(d => d.options.Count > 0))
                 sb.AppendLine($"{dd.gameObject.name}: {string.Join(" | ", dd.options.Select((o, i) => i == dd.value ? $"[{i} {o.text}]" : $"{i} {o.text}"))}");
             return sb.ToString();
@@ -179,11 +189,18 @@ namespace Brarinix.Host
 
         private static readonly string[] MapLayers = { "blueprintTilemap", "objectTilemap", "powerTilemap", "waterTilemap", "wasteTilemap", "floorTilemap" };
 
-        /// <summary>The tilemaps as one character a cell, pawns and stacks on top, over the built area.</summary>
+        // Tinted layers drawn over the map: the overlay, then the zones (one tilemap per kind).
+        private static readonly string[] TintLayers = { "overlayTilemap", "tmCargo", "tmRestricted", "tmFood", "tmDorm", "tmDining", "tmWork", "tmClean", "tmMuster" };
+
+        private static List<Tilemap> ActiveTilemaps(string[] names) =>
+            names.Select(n => PlayerLoop.AllGameObjects().FirstOrDefault(g => g != null && g.activeInHierarchy && g.name == n)?.GetComponent<Tilemap>())
+                .Where(t => t != null).ToList();
+
+        /// <summary>The active tilemaps as one character a cell, pawns and stacks on top, over the built area;
+        /// below it the overlay and zones, a letter for each layer and colour.</summary>
         public static string Map()
         {
-            var maps = MapLayers.Select(n => PlayerLoop.AllGameObjects().FirstOrDefault(g => g != null && g.name == n)?.GetComponent<Tilemap>())
-                .Where(t => t != null).ToList();
+            var maps = ActiveTilemaps(MapLayers);
             var marks = new Dictionary<Vector3Int, char>();
             foreach (var tm in Enumerable.Reverse(maps))
                 foreach (var cell in tm.Cells)
@@ -198,13 +215,33 @@ namespace Brarinix.Host
             int minX = marks.Keys.Min(c => c.x) - 1, maxX = marks.Keys.Max(c => c.x) + 1;
             int minY = marks.Keys.Min(c => c.y) - 1, maxY = marks.Keys.Max(c => c.y) + 1;
             var sb = new StringBuilder($"map x {minX}..{maxX}, y {maxY}..{minY} (top row first)\n");
-            for (int y = maxY; y >= minY; y--)
+            void Rows(Dictionary<Vector3Int, char> m)
             {
-                for (int x = minX; x <= maxX; x++)
-                    sb.Append(marks.TryGetValue(new Vector3Int(x, y, 0), out var ch) ? ch : ' ');
-                sb.AppendLine();
+                for (int y = maxY; y >= minY; y--)
+                {
+                    for (int x = minX; x <= maxX; x++)
+                        sb.Append(m.TryGetValue(new Vector3Int(x, y, 0), out var ch) ? ch : ' ');
+                    sb.AppendLine();
+                }
             }
+            Rows(marks);
             sb.AppendLine("legend: . floor  , scaffold  # wall  D/d door sealed/open  x blueprint  H hydroponics  E engine  C command core  B bed  o device  - wire  ~ pipe  = waste pipe  $ stack  @ pawn");
+
+            var tints = new Dictionary<Vector3Int, char>();
+            var kinds = new List<string>();
+            foreach (var tm in ActiveTilemaps(TintLayers))
+                foreach (var cell in tm.Cells)
+                {
+                    var c = tm.GetColor(cell) * tm.color;
+                    if (c.a <= 0f) continue;
+                    string kind = $"{tm.name} {c.r:0.##},{c.g:0.##},{c.b:0.##},{c.a:0.##}";
+                    if (!kinds.Contains(kind)) kinds.Add(kind);
+                    tints[cell] = (char)('a' + kinds.IndexOf(kind));
+                }
+            if (tints.Count == 0) return sb.ToString();
+            sb.AppendLine("overlay and zones:");
+            Rows(tints);
+            sb.AppendLine("legend: " + string.Join("  ", kinds.Select((k, i) => $"{(char)('a' + i)} {k}")));
             return sb.ToString();
         }
 

@@ -174,9 +174,17 @@ namespace UnityEngine
 
 namespace UnityEngine.U2D
 {
+    /// <summary>Sets its camera's orthographic size from assetsPPU each frame, as Unity's does before rendering,
+    /// at its default reference resolution of 320×180 upscaled by whole steps to fit the screen.</summary>
     public class PixelPerfectCamera : MonoBehaviour
     {
         public int assetsPPU = 100;
+
+        void LateUpdate()
+        {
+            int zoom = Math.Max(1, Math.Min(Screen.height / 180, Screen.width / 320));
+            GetComponent<Camera>().orthographicSize = Screen.height * 0.5f / (zoom * assetsPPU);
+        }
     }
 }
 
