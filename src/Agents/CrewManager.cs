@@ -135,7 +135,7 @@ namespace Brarinix.Agents
             }
         }
 
-        public CrewMember GetFirstAvailableCrew() => _crew.Find(c => c.IsAlive && !c.IsOnMission);
+        public CrewMember GetFirstAvailableCrew() => _crew.Find(c => c.IsAlive && !c.IsOnMission && !missions.IsCalledToLaunch(c));
 
         public PawnAgent GetPawnFor(CrewMember crew) => _runtime.Find(r => r.Data == crew)?.Pawn;
 

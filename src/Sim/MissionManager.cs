@@ -101,6 +101,8 @@ namespace Brarinix.Sim
             return true;
         }
 
+        public bool IsCalledToLaunch(CrewMember crew) => _pending.Exists(p => p.AssignedCrew.Contains(crew));
+
         public bool CanRequestMission(int durationDays, int assignedCrewCount)
         {
             if (!CanLaunchMission(durationDays)) return false;

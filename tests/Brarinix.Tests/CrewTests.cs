@@ -173,6 +173,7 @@ namespace Brarinix.Tests
             Game.Do("click startMissionButton");
             var member = Crew.Crew[0];
             Assert.Single(Jobs.Tasks, t => t.Type == TaskType.LaunchMission && t.IsPersonal);
+            Assert.NotSame(member, Crew.GetFirstAvailableCrew());
 
             Game.Run(8);
             Assert.Single(missions.ActiveMissions);
