@@ -48,9 +48,6 @@ namespace Brarinix.UI
 
         public void StartGame()
         {
-            if (string.IsNullOrEmpty(_config.seedString))
-                _config.SetRandomSeed();
-
             GameRunContext.Instance.Config = _config;
             SceneManager.LoadScene(gameSceneName);
         }
@@ -70,8 +67,11 @@ namespace Brarinix.UI
 
         private void Refresh()
         {
+            if (string.IsNullOrEmpty(_config.seedString))
+                _config.SetRandomSeed();
+
             if (seedText != null)
-                seedText.text = string.IsNullOrEmpty(_config.seedString) ? "Seed: (random)" : $"Seed: {_config.seedString} ({_config.seed})";
+                seedText.text = $"Seed: {_config.seedString} ({_config.seed})";
             if (difficultyText != null)
                 difficultyText.text = $"Difficulty: {RunDifficulty.For(_config.difficulty).Label}";
             if (crewPoolText != null)

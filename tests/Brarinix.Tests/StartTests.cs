@@ -29,12 +29,14 @@ namespace Brarinix.Tests
             string shown = Commands.Show();
             Assert.All(pool, c => Assert.Contains(c.name, shown));
 
+            Game.Do("call NewGameMenu.SetSeed \"\"");
+            shown = Commands.Show();
             Game.Do("call NewGameMenu.StartGame");
             Commands.RunFrames(3);
 
             Assert.Equal("Phase1", PlayerLoop.ActiveScene);
             Assert.Equal(RunPhase.Phase1, GameRunContext.Instance.Phase);
-            Assert.Equal(SeedUtil.HashToInt("alpha"), GameRunContext.Instance.Config.seed);
+            Assert.All(Game.Get<Brarinix.Agents.CrewManager>().Crew, c => Assert.Contains($"{c.Name}, {c.Age}", shown));
             var grid = Game.Get<Brarinix.Build.BuildController>().Grid;
             Assert.Equal(49, grid.AllCellsInBounds().Count(c => grid.GetCell(c).Type == CellType.Floor));
             Assert.Equal(600, Game.Get<ResourceWorld>().GetTotal(ResourceType.Alloys));
