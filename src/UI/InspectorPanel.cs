@@ -123,6 +123,9 @@ namespace Brarinix.UI
 
             _cellSelected = false;
             _selectedPawn = null;
+            if (hydroSection != null) hydroSection.SetActive(false);
+            if (bedSection != null) bedSection.SetActive(false);
+            bodyText.gameObject.SetActive(true);
 
             if (titleText) titleText.text = "Ship Overview";
 
@@ -159,6 +162,9 @@ namespace Brarinix.UI
 
             _cellSelected = false;
             _selectedPawn = pawn;
+            if (hydroSection != null) hydroSection.SetActive(false);
+            if (bedSection != null) bedSection.SetActive(false);
+            bodyText.gameObject.SetActive(true);
 
             var pw = pawn.GetComponent<PawnWorker>();
 

@@ -66,6 +66,8 @@ namespace Brarinix.Tests
         public void ClickingAPawnShowsItsCrewMemberInTheInspector()
         {
             Game.StartNew();
+            PlaceObject(C(1, 1), ObjectType.Hydroponics);
+            Game.Do("call SelectionManager.SelectCell 1,1");
             foreach (var r in Crew.CrewRuntime.Take(2))
             {
                 Game.Do($"mouse left {r.Pawn.Cell.x} {r.Pawn.Cell.y}");
@@ -74,6 +76,10 @@ namespace Brarinix.Tests
                 Assert.Contains($"CON: {r.Data.Construction}  ENG: {r.Data.Engineering}", shown);
                 Assert.Contains($"AGR: {r.Data.Agriculture}  MED: {r.Data.Medical}", shown);
             }
+            Game.Do("call SelectionManager.SelectCell 1,1");
+            Game.Do("key c");
+            Assert.Contains("Crew alive: 8", Commands.Show());
+            Assert.DoesNotContain("hydroStatusText", Commands.Show());
         }
 
         [Fact]
