@@ -210,6 +210,7 @@ namespace Brarinix.Agents
             {
                 Type = AlertType.CrewDeath,
                 Message = $"{crew.Name} died: {reason}",
+                Key = $"CrewDeath:{crew.Id}",
                 HasCell = aboard,
                 Cell = pawn.Cell
             });

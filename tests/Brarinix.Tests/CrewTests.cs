@@ -147,8 +147,10 @@ namespace Brarinix.Tests
         {
             Game.StartNew();
             var victim = Crew.CrewRuntime[0];
+            var second = Crew.CrewRuntime[1];
             Edit(C(8, 3), cd => { cd.Type = CellType.Scaffold; return cd; });
             victim.Pawn.PlaceAt(C(8, 3));
+            second.Pawn.PlaceAt(C(8, 3));
 
             Game.Run(18);
             Assert.Equal(-1, victim.Pawn.CurrentRoomId());
@@ -161,6 +163,7 @@ namespace Brarinix.Tests
             Assert.True(Crew.TotalDeaths >= 1);
             Assert.Equal(Crew.Crew.Count - Crew.TotalDeaths, Crew.AliveCount);
             Assert.Contains($"{victim.Data.Name} died: Suffocated", Commands.Show());
+            Assert.Contains($"{second.Data.Name} died: Suffocated", Commands.Show());
         }
 
         [Fact]
