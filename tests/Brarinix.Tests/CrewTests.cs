@@ -80,6 +80,8 @@ namespace Brarinix.Tests
         public void ClickingAPawnShowsItsCrewMemberInTheInspector()
         {
             Game.StartNew();
+            PlaceObject(C(1, 1), ObjectType.Hydroponics);
+            Game.Do("call SelectionManager.SelectCell 1,1");
             foreach (var r in Crew.CrewRuntime.Take(2))
             {
                 Game.Do($"mouse left {r.Pawn.Cell.x} {r.Pawn.Cell.y}");
@@ -88,6 +90,10 @@ namespace Brarinix.Tests
                 Assert.Contains($"CON: {r.Data.Construction}  ENG: {r.Data.Engineering}", shown);
                 Assert.Contains($"AGR: {r.Data.Agriculture}  MED: {r.Data.Medical}", shown);
             }
+            Game.Do("call SelectionManager.SelectCell 1,1");
+            Game.Do("key c");
+            Assert.Contains("Crew alive: 8", Commands.Show());
+            Assert.DoesNotContain("hydroStatusText", Commands.Show());
         }
 
         [Fact]
@@ -161,8 +167,10 @@ namespace Brarinix.Tests
         {
             Game.StartNew();
             var victim = Crew.CrewRuntime[0];
+            var second = Crew.CrewRuntime[1];
             Edit(C(8, 3), cd => { cd.Type = CellType.Scaffold; return cd; });
             victim.Pawn.PlaceAt(C(8, 3));
+            second.Pawn.PlaceAt(C(8, 3));
 
             Game.Run(18);
             Assert.Equal(-1, victim.Pawn.CurrentRoomId());
@@ -175,6 +183,7 @@ namespace Brarinix.Tests
             Assert.True(Crew.TotalDeaths >= 1);
             Assert.Equal(Crew.Crew.Count - Crew.TotalDeaths, Crew.AliveCount);
             Assert.Contains($"{victim.Data.Name} died: Suffocated", Commands.Show());
+            Assert.Contains($"{second.Data.Name} died: Suffocated", Commands.Show());
         }
 
         [Fact]
@@ -193,6 +202,7 @@ namespace Brarinix.Tests
             Game.Do("click startMissionButton");
             var member = Crew.Crew[0];
             Assert.Single(Jobs.Tasks, t => t.Type == TaskType.LaunchMission && t.IsPersonal);
+            Assert.NotSame(member, Crew.GetFirstAvailableCrew());
 
             Game.Run(8);
             Assert.Single(missions.ActiveMissions);
