@@ -59,7 +59,7 @@ namespace UnityEngine.InputSystem
         public KeyControl FindKey(string name) => name != null && m_Keys.TryGetValue(name, out var k) ? k : null;
 
         public KeyControl aKey => K(); public KeyControl cKey => K(); public KeyControl dKey => K();
-        public KeyControl sKey => K(); public KeyControl wKey => K(); public KeyControl spaceKey => K();
+        public KeyControl sKey => K(); public KeyControl wKey => K();
         public KeyControl escapeKey => K(); public KeyControl backquoteKey => K(); public KeyControl f10Key => K(); public KeyControl f12Key => K();
         public KeyControl leftArrowKey => K(); public KeyControl rightArrowKey => K(); public KeyControl upArrowKey => K(); public KeyControl downArrowKey => K();
     }

@@ -243,12 +243,10 @@ namespace UnityEngine
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
         internal Vector3 m_LocalPosition;
-        internal Vector3 m_LocalScale = Vector3.one;
 
         internal Transform() { }
 
         public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
-        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
         public Vector3 position
         {

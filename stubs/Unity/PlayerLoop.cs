@@ -425,7 +425,6 @@ namespace UnityEngine
             var st = (RectTransform)src.transform;
             var dt = (RectTransform)go.transform;
             dt.m_LocalPosition = st.m_LocalPosition;
-            dt.m_LocalScale = st.m_LocalScale;
             dt.m_SizeDelta = st.m_SizeDelta;
             foreach (var c in src.m_Components)
             {

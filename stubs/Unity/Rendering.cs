@@ -89,7 +89,6 @@ namespace UnityEngine
     {
         public float alpha = 1f;
         public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 
     /// <summary>A placeholder sound: only a name.</summary>
@@ -223,8 +222,6 @@ namespace UnityEngine.Tilemaps
         public IEnumerable<Vector3Int> Cells => new List<Vector3Int>(m_Cells.Keys);
 
         public TileBase GetTile(Vector3Int cell) => m_Cells.TryGetValue(cell, out var s) ? s.tile : null;
-        public T GetTile<T>(Vector3Int cell) where T : TileBase => GetTile(cell) as T;
-        public bool HasTile(Vector3Int cell) => m_Cells.ContainsKey(cell);
 
         public void SetTile(Vector3Int cell, TileBase tile)
         {
@@ -234,7 +231,6 @@ namespace UnityEngine.Tilemaps
         }
 
         public void SetTileFlags(Vector3Int cell, TileFlags flags) { if (m_Cells.TryGetValue(cell, out var s)) s.flags = flags; }
-        public TileFlags GetTileFlags(Vector3Int cell) => m_Cells.TryGetValue(cell, out var s) ? s.flags : TileFlags.None;
 
         public void SetColor(Vector3Int cell, Color c)
         {
@@ -247,8 +243,6 @@ namespace UnityEngine.Tilemaps
         {
             if (m_Cells.TryGetValue(cell, out var s) && (s.flags & TileFlags.LockTransform) == 0) s.matrix = m;
         }
-
-        public Matrix4x4 GetTransformMatrix(Vector3Int cell) => m_Cells.TryGetValue(cell, out var s) ? s.matrix : Matrix4x4.identity;
 
         public void ClearAllTiles() => m_Cells.Clear();
 

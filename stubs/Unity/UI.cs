@@ -15,7 +15,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction> m_Calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { if (call != null) m_Calls.Add(call); }
-        public void RemoveListener(UnityAction call) => m_Calls.Remove(call);
         public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke() { foreach (var call in m_Calls.ToArray()) call(); }
     }
@@ -25,7 +24,6 @@ namespace UnityEngine.Events
         readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) { if (call != null) m_Calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) => m_Calls.Remove(call);
         public void RemoveAllListeners() => m_Calls.Clear();
         public void Invoke(T0 arg0) { foreach (var call in m_Calls.ToArray()) call(arg0); }
     }
@@ -201,12 +199,6 @@ namespace TMPro
         }
 
         public void AddOptions(List<OptionData> options) { m_Options.AddRange(options); RefreshShownValue(); }
-
-        public void AddOptions(List<string> options)
-        {
-            foreach (var s in options) m_Options.Add(new OptionData(s));
-            RefreshShownValue();
-        }
 
         public void RefreshShownValue()
         {

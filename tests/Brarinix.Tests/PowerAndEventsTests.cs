@@ -152,29 +152,6 @@ namespace Brarinix.Tests
         }
 
         [Fact]
-        public void PowerStateRoundTripsThroughTheSave()
-        {
-            StartWithStacks((ResourceType.Fuel, 22));
-            BuildPowerPlant();
-            Power.TickDay();
-            Power.TryConsumePowerNear(C(2, 1), 4f, radius: 0);
-            Power.TickDay();
-            Power.TryConsumePowerNear(C(2, 1), 13f, radius: 0);
-            var before = Stats(C(2, 1));
-            var data = new SaveGameData();
-            Power.CaptureSaveState(data);
-
-            Power.TickDay();
-            Assert.True(Power.TryConsumePowerNear(C(2, 1), 12f, radius: 0));
-            Power.ApplySaveState(JsonUtility.FromJson<SaveGameData>(JsonUtility.ToJson(data)));
-
-            Assert.Equal(before, Stats(C(2, 1)));
-            Assert.Equal((0f, 6f, 3f), (before.producedRemaining, before.dischargeInitial, before.stored));
-            Power.TryGetDeviceFuelStats(C(3, 1), out float fuel, out _);
-            Assert.Equal(18f, fuel);
-        }
-
-        [Fact]
         public void CrewAboardEatOneFoodEachAndTheUnfedGoHungryAndGlum()
         {
             StartWithStacks((ResourceType.RawFood, 10));

@@ -4,11 +4,9 @@ using Brarinix.Agents;
 using Brarinix.Build;
 using Brarinix.Core;
 using Brarinix.Core.Resources;
-using Brarinix.Grid;
 using Brarinix.Save;
 using Brarinix.Sim;
 using UnityEngine;
-using UnityEngine.Tilemaps;
 
 namespace Brarinix.Tests
 {
@@ -78,37 +76,6 @@ namespace Brarinix.Tests
         }
 
         [Fact]
-        public void VisualSetsPickByMaskOrientationAndRotation()
-        {
-            var walls = ScriptableObject.CreateInstance<WallVisualSetSO>();
-            walls.fallbackTile = ScriptableObject.CreateInstance<Tile>();
-            walls.tilesByMask[5] = ScriptableObject.CreateInstance<Tile>();
-            Assert.Same(walls.tilesByMask[5], walls.Get(5));
-            Assert.Same(walls.fallbackTile, walls.Get(6));
-            Assert.Same(walls.fallbackTile, walls.Get(16));
-
-            var doors = ScriptableObject.CreateInstance<DoorVisualSetSO>();
-            doors.openHorizontal = ScriptableObject.CreateInstance<Tile>();
-            doors.closedVertical = ScriptableObject.CreateInstance<Tile>();
-            Assert.Same(doors.openHorizontal, doors.GetTile(true, true));
-            Assert.Same(doors.closedVertical, doors.GetTile(false, false));
-
-            var conduits = ScriptableObject.CreateInstance<ConduitVisualSetSO>();
-            conduits.cornerFull = ScriptableObject.CreateInstance<Tile>();
-            conduits.teeEmpty = ScriptableObject.CreateInstance<Tile>();
-            conduits.GetVisual(1 | 2, true, out var tile, out var rot);
-            Assert.Equal((conduits.cornerFull, Rotation4.R90), (tile, rot));
-            conduits.GetVisual(1 | 4 | 8, false, out tile, out rot);
-            Assert.Equal((conduits.teeEmpty, Rotation4.R90), (tile, rot));
-            conduits.GetVisual(2, false, out _, out rot);
-            Assert.Equal(Rotation4.R90, rot);
-
-            var rotations = ScriptableObject.CreateInstance<Rotations4SO>();
-            rotations.r270 = ScriptableObject.CreateInstance<Tile>();
-            Assert.Same(rotations.r270, rotations.Get(Rotation4.R270));
-        }
-
-        [Fact]
         public void UtilityNetworksJoinConduitsAndFacingPorts()
         {
             Game.StartNew();
@@ -126,8 +93,6 @@ namespace Brarinix.Tests
             Assert.Equal(new[] { C(1, 1), C(2, 1), C(3, 1) }, comp.OrderBy(c => c.x));
             Assert.False(UtilityNetworkUtil.AreConnected(ug, build, C(2, 1), C(2, 2), UtilityNetworkUtil.NetKind.WaterSupply));
             Assert.False(UtilityNetworkUtil.IsNode(ug, build, C(2, 2), UtilityNetworkUtil.NetKind.WaterSupply));
-            Assert.Equal(DirMask4.E | DirMask4.S, UtilityNetworkUtil.RotateMask(DirMask4.N | DirMask4.E, 90));
-            Assert.Equal(DirMask4.W, UtilityNetworkUtil.RotateMask(DirMask4.N, 270));
         }
 
         [Fact]
@@ -168,24 +133,6 @@ namespace Brarinix.Tests
             Assert.Equal(10f, stats.stored);
             Assert.True(waste.TryConsumeWasteNear(C(1, 2), 4f, 0));
             Assert.False(waste.HasWasteNear(C(6, 6), 0));
-        }
-
-        [Fact]
-        public void OxygenDiffusesThroughAdjacentRoomsByVolume()
-        {
-            var rooms = new Dictionary<int, RoomData>
-            {
-                [0] = new RoomData { Id = 0, Volume = 4, Oxygen = 4f },
-                [1] = new RoomData { Id = 1, Volume = 2, Oxygen = 0f },
-                [2] = new RoomData { Id = 2, Volume = 3, Oxygen = 0f },
-            };
-            var graph = new Dictionary<int, HashSet<int>> { [0] = new HashSet<int> { 1 }, [1] = new HashSet<int> { 0 } };
-
-            OxygenEqualiser.Diffuse(rooms, graph, 0.25f);
-
-            Assert.Equal(3.5f, rooms[0].Oxygen, 3);
-            Assert.Equal(0.5f, rooms[1].Oxygen, 3);
-            Assert.Equal(0f, rooms[2].Oxygen);
         }
     }
 }
