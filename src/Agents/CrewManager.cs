@@ -179,7 +179,7 @@ namespace Brarinix.Agents
             return Spawn(new CrewMember(data), cell);
         }
 
-        /// <summary>After a load: the saved members instead of a fresh crew, each with a pawn at its cell (hidden for the dead).</summary>
+        /// <summary>After a load: the saved members instead of a fresh crew, each with a pawn at its cell (hidden for the dead and those away).</summary>
         public void RestoreCrew(IEnumerable<(CrewMember member, Vector3Int cell)> crew, int totalDeaths)
         {
             _started = true;
@@ -188,7 +188,7 @@ namespace Brarinix.Agents
             {
                 var pawn = GetPawnFor(Spawn(member, cell));
                 pawn.PlaceAt(cell);
-                pawn.gameObject.SetActive(member.IsAlive);
+                pawn.gameObject.SetActive(member.IsAlive && !member.IsOnMission);
             }
         }
 

@@ -136,6 +136,12 @@ namespace Brarinix.Agents
             _co = null;
         }
 
+        // The screen label lives under the shared canvas, not under the pawn: it goes with the pawn.
+        void OnDestroy()
+        {
+            if (_screenText != null) Destroy(_screenText.gameObject);
+        }
+
         // EnsureScreenText — lazily build a screen-space Canvas + TMP_UGUI the
         // first time we need it. Single shared Canvas across all pawns so we
         // don't create N duplicate canvases in a busy scene.

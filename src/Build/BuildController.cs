@@ -200,8 +200,9 @@ namespace Brarinix.Build
             var cd = Grid.GetCell(cell);
             if (!cd.HasBlueprint) return false;
             var item = FindBuildItemById(cd.BlueprintItemId);
+            var covered = item != null ? Footprint(cell, item).ToList() : null;
             if (item != null && (item.placeObjectType != ObjectType.None ? item.blocksWalkability : item.placeCellType == CellType.Wall)
-                && !MoveStackOffBlockedCell(cell)) return false;
+                && !covered.All(c => MoveStackOffBlockedCell(c, covered))) return false;
             cd.HasBlueprint = false;
             cd.BlueprintItemId = null;
             Grid.OverwriteCellData(cell, cd);
@@ -227,12 +228,9 @@ namespace Brarinix.Build
                     f.ObjectItemId = item.name;
                     f.ObjectBlocksWalk = item.blocksWalkability;
                     f.DoorSealed = false;
-                    if (item.placeObjectType == ObjectType.Bed)
-                    {
-                        f.IsBed = true;
-                        f.BedRootX = cell.x;
-                        f.BedRootY = cell.y;
-                    }
+                    f.IsBed = item.placeObjectType == ObjectType.Bed;
+                    f.BedRootX = cell.x; // every object's cells keep its anchor, so that any of them takes it down whole
+                    f.BedRootY = cell.y;
                     Grid.OverwriteCellData(c, f);
                 }
             }
@@ -249,12 +247,12 @@ namespace Brarinix.Build
         }
 
         // Stacks lie on floor or scaffold only: what a wall or a blocking object will cover moves to the nearest cells,
-        // anywhere on the grid, that a pawn can stand on and that can take it. False, moving nothing, where there is no room for all of it.
-        private bool MoveStackOffBlockedCell(Vector3Int cell)
+        // anywhere on the grid outside the covered ones, that a pawn can stand on and that can take it. False, moving nothing, where there is no room for all of it.
+        private bool MoveStackOffBlockedCell(Vector3Int cell, List<Vector3Int> covered)
         {
             if (resourceWorld == null || !resourceWorld.TryGetStack(cell, out var stack) || stack == null) return true;
             var def = stack.Def;
-            var targets = Grid.AllCellsInBounds().Where(c => c != cell && IsStandable(c) && resourceWorld.CanAccept(def, 1, c))
+            var targets = Grid.AllCellsInBounds().Where(c => !covered.Contains(c) && IsStandable(c) && resourceWorld.CanAccept(def, 1, c))
                 .OrderBy(c => Mathf.Abs(c.x - cell.x) + Mathf.Abs(c.y - cell.y)).ToList();
             int room = 0;
             foreach (var c in targets)
@@ -308,7 +306,7 @@ namespace Brarinix.Build
 
             if (cd.Object != ObjectType.None)
             {
-                var root = cd.IsBed ? new Vector3Int(cd.BedRootX, cd.BedRootY, 0) : cell;
+                var root = cd.BedRootX != int.MinValue ? new Vector3Int(cd.BedRootX, cd.BedRootY, 0) : cell;
                 var item = FindBuildItemById(cd.ObjectItemId);
                 IEnumerable<Vector3Int> cells = item != null ? Footprint(root, item) : new[] { cell };
                 foreach (var c in cells)

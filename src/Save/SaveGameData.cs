@@ -39,6 +39,7 @@ namespace Brarinix.Save
         public int missionFuelRaids;
         public int missionPersonnelExtractions;
         public int missionCurrentDay;
+        public List<SavedMission> missionsActive = new List<SavedMission>();
 
         public string savedAtUtc = "";
     }

@@ -131,8 +131,8 @@ namespace Brarinix.Save
             Object.FindFirstObjectByType<PowerSystem>().ApplySaveState(data);
             Object.FindFirstObjectByType<WaterSystem>().ApplySaveState(data);
             Object.FindFirstObjectByType<WasteSystem>().ApplySaveState(data);
-            Object.FindFirstObjectByType<MissionManager>().ApplySaveState(data);
             Object.FindFirstObjectByType<CrewManager>().RestoreCrew(data.crew.Select(s => (FromSaved(s), s.pawnCell)), data.totalDeaths);
+            Object.FindFirstObjectByType<MissionManager>().ApplySaveState(data);
 
             _pending = null;
             error = null;
@@ -151,12 +151,11 @@ namespace Brarinix.Save
             pawnCell = pawnCell
         };
 
-        /// <summary>A member saved while away on a mission comes back aboard: missions in flight are not saved.</summary>
         private static CrewMember FromSaved(SavedCrewMember s) => new CrewMember
         {
             Id = s.id, Name = s.name, Age = s.age,
             BackgroundId = s.backgroundId, PositiveTraitId = s.positiveTraitId, NegativeTraitId = s.negativeTraitId,
-            IsAlive = s.isAlive,
+            IsAlive = s.isAlive, IsOnMission = s.isOnMission,
             Morale = s.morale, Hunger = s.hunger, Sleep = s.sleep, Breath = s.breath, SuitOxygen = s.suitOxygen,
             Construction = s.construction, Engineering = s.engineering, Agriculture = s.agriculture, Medical = s.medical, Social = s.social,
             InjuryDaysRemaining = s.injuryDaysRemaining,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Brarinix.Core;
 using Brarinix.Grid;
+using Brarinix.Sim;
 using UnityEngine;
 
 namespace Brarinix.Save
@@ -44,6 +45,16 @@ namespace Brarinix.Save
         public int injuryDaysRemaining;
         public Vector3Int assignedBedCell;
         public Vector3Int pawnCell;
+    }
+
+    [Serializable]
+    public class SavedMission
+    {
+        public int daysRemaining;
+        public int originalDurationDays;
+        public MissionFocus focus;
+        public string siteTitle;
+        public List<string> crewIds = new List<string>();
     }
 
     [Serializable]

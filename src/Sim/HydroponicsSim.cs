@@ -136,6 +136,7 @@ namespace Brarinix.Sim
                 {
                     d.HydroStageT = 0f;
                     d.HydroStage = NextStage(d.HydroStage);
+                    d.HydroReadyToHarvest = false;
 
                     // Re-evaluate harvest readiness/jobs on new stage.
                     if (crop.harvestMode != HarvestMode.None)

@@ -372,7 +372,7 @@ namespace Brarinix.Sim
             s.MissionsCompleted = (missionManager != null) ? missionManager.CompletedMissionCount : 0;
             s.FuelRaids = fuelRaids;
             s.HydroTiles = hydroTiles;
-            s.LargestO2Surplus = ((oxygenSim != null) ? oxygenSim.MaxAverageOxygenPerTile : 0f) * Mathf.Max(1, roomedFloorTiles);
+            s.LargestO2Surplus = Mathf.Max(0f, ((oxygenSim != null) ? oxygenSim.MaxAverageOxygenPerTile : 0f) - 0.6f) * Mathf.Max(1, roomedFloorTiles);
 
             s.FlavorText = BuildFlavor(s);
 

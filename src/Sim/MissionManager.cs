@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Brarinix.Core;
 using Brarinix.Agents;
 using Brarinix.Core.Resources;
@@ -92,6 +93,7 @@ namespace Brarinix.Sim
                     OnMissionsChanged?.Invoke();
                 }
             }
+            foreach (var plan in _pending.FindAll(AllAliveReady)) StartPendingMission(plan); // a plan whose missing crew died leaves with the rest
         }
 
         public bool CanLaunchMission(int durationDays)
@@ -163,7 +165,10 @@ namespace Brarinix.Sim
             for (int i = 0; i < assigned.Count; i++)
             {
                 if (!CreatePersonalLaunchTask(plan, assigned[i], workCells))
+                {
+                    foreach (var t in jobs.Tasks) if (t.MissionPlanId == plan.PlanId) t.Cancel();
                     return false;
+                }
             }
 
             _pending.Add(plan);
@@ -213,7 +218,7 @@ namespace Brarinix.Sim
                 if (!plan.AssignedCrew.Contains(crew)) return;
                 if (!plan.ReadyCrew.Contains(crew)) plan.ReadyCrew.Add(crew);
 
-                if (plan.ReadyCrew.Count >= plan.AssignedCrew.Count)
+                if (AllAliveReady(plan))
                     StartPendingMission(plan);
                 return;
             }
@@ -232,10 +237,16 @@ namespace Brarinix.Sim
             OnMissionsChanged?.Invoke();
         }
 
+        private static bool AllAliveReady(PendingLaunch plan) => plan.AssignedCrew.TrueForAll(c => !c.IsAlive || plan.ReadyCrew.Contains(c));
+
         private void StartPendingMission(PendingLaunch plan)
         {
             if (plan == null) return;
-            if (!CanLaunchMission(plan.DurationDays)) return;
+            if (!CanLaunchMission(plan.DurationDays))
+            {
+                _pending.Remove(plan);
+                return;
+            }
 
             var activeCrew = new List<CrewMember>();
             for (int i = 0; i < plan.AssignedCrew.Count; i++)
@@ -750,6 +761,11 @@ namespace Brarinix.Sim
             data.missionFuelRaids = _completedFuelRaids;
             data.missionPersonnelExtractions = _completedPersonnelExtractions;
             data.missionCurrentDay = CurrentDay;
+            data.missionsActive = _active.ConvertAll(m => new SavedMission
+            {
+                daysRemaining = m.DaysRemaining, originalDurationDays = m.OriginalDurationDays, focus = m.Focus, siteTitle = m.SiteTitle,
+                crewIds = m.AssignedCrew.ConvertAll(c => c.Id)
+            });
         }
 
         public void ApplySaveState(SaveGameData data)
@@ -762,6 +778,12 @@ namespace Brarinix.Sim
             _completedPersonnelExtractions = Mathf.Max(0, data.missionPersonnelExtractions);
             CurrentDay = Mathf.Max(0, data.missionCurrentDay);
             _active.Clear();
+            foreach (var m in data.missionsActive)
+                _active.Add(new ActiveMission
+                {
+                    DaysRemaining = m.daysRemaining, OriginalDurationDays = m.originalDurationDays, Focus = m.focus, SiteTitle = m.siteTitle,
+                    AssignedCrew = crewManager.Crew.Where(c => m.crewIds.Contains(c.Id)).ToList()
+                });
             _pending.Clear();
             OnMissionsChanged?.Invoke();
         }

@@ -135,7 +135,7 @@ namespace Brarinix.Sim
                     }
 
                     // Try to consume waste within this component.
-                    if (!TryConsumeWasteNear(ckey, desiredWaste, supplyRadius, out float processedWaste))
+                    if (!TryConsumeWasteNear(ckey, desiredWaste, 0, out float processedWaste))
                     {
                         dbg.blockedNoWaste = true;
                         _purifierLastDay[ckey] = dbg;

@@ -297,9 +297,6 @@ namespace Brarinix.Sim
             foreach (var v in _deliveredBudget.Values) s.deliveredBudget += v;
             foreach (var v in _deliveredSoFar.Values)  s.deliveredSoFar  += v;
 
-            // Stored — только buffer (сколько воды реально лежит в баках)
-            foreach (var v in _tankWater.Values) s.stored += Mathf.Max(0f, v);
-
             // Capacity (считаем по всем поставленным устройствам с capacity>0)
             if (build != null && build.UtilityGrid != null)
             {
@@ -312,7 +309,11 @@ namespace Brarinix.Sim
                     if (item == null) continue;
 
                     if (item.capacity > 0f)
+                    {
                         s.storedCapacity += item.capacity;
+                        // Stored: only the water in tanks that still stand
+                        if (_tankWater.TryGetValue(c, out var w)) s.stored += Mathf.Max(0f, w);
+                    }
                 }
             }
 

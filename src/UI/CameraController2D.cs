@@ -156,7 +156,8 @@ namespace Brarinix.UI
             }
 
             float pinchDeltaApplied = pinchDelta;
-            _lastTouchPinchDistance = distance;
+            if (hasMeaningfulPinch) // a slow pinch's small changes add up until they pass the threshold
+                _lastTouchPinchDistance = distance;
 
             if (!applyPinch)
                 return;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Brarinix.Build;
 using Brarinix.Grid;
 using Brarinix.Sim;
@@ -523,7 +524,12 @@ namespace Brarinix.UI
 
             // If chosen already had a bed, clear it so it moves here
             if (chosen.HasBed && chosen.AssignedBedCell != bedCell)
+            {
+                var oldBed = build.Grid.GetCell(chosen.AssignedBedCell);
+                oldBed.BedAssignedCrewId = -1;
+                build.Grid.OverwriteCellData(chosen.AssignedBedCell, oldBed);
                 chosen.AssignedBedCell = new Vector3Int(int.MinValue, int.MinValue, 0);
+            }
 
             chosen.AssignedBedCell = bedCell;
 
@@ -581,7 +587,7 @@ namespace Brarinix.UI
 
         private void OnSetHydroCropClicked()
         {
-            Debug.Log($"Inspector build: {build.GetInstanceID()} jobs:{jobs?.GetInstanceID()} cell:{_selectedCell}");
+            Debug.Log($"Inspector build: {build?.GetInstanceID()} jobs:{jobs?.GetInstanceID()} cell:{_selectedCell}");
 
             if (!_cellSelected || build == null || cropDb == null || hydroCropDropdown == null) return;
 
@@ -609,7 +615,7 @@ namespace Brarinix.UI
             }
 
             // durable: list index maps to crop id
-            CropDefSO def = cropDb.AllCrops[idx - 1];
+            CropDefSO def = cropDb.AllCrops.Where(c => c != null).ElementAtOrDefault(idx - 1); // the list skips empty entries
             if (def == null) return;
 
             cd.HydroCropId = def.cropId;

@@ -216,6 +216,23 @@ namespace Brarinix.Tests
             Assert.False(member.IsOnMission);
             Assert.True(Crew.GetPawnFor(member).gameObject.activeSelf);
             Assert.Equal(alloys + 60, World.GetTotal(ResourceType.Alloys));
+
+            // One of two called to a launch dies on the way: the other leaves alone. The same when the other was already waiting.
+            int site = missions.MissionSites[0].siteId;
+            var (first, dies) = (Crew.Crew[1], Crew.Crew[2]);
+            Assert.True(missions.RequestMissionFromSite(site, 10, new List<CrewMember> { first, dies }));
+            Crew.KillCrewMember(dies, "Test");
+            Game.Run(8);
+            Assert.True(first.IsOnMission);
+
+            var (waits, late) = (Crew.Crew[3], Crew.Crew[4]);
+            late.BreakUntil = Time.time + 1000f;
+            Assert.True(missions.RequestMissionFromSite(site, 10, new List<CrewMember> { waits, late }));
+            Game.Run(8);
+            Assert.False(waits.IsOnMission);
+            Crew.KillCrewMember(late, "Test");
+            missions.OnNewDay(11);
+            Assert.True(waits.IsOnMission);
         }
 
         [Fact]

@@ -107,7 +107,6 @@ namespace Brarinix.Tests
             Assert.True(Build.TryPlaceBlueprint(C(7, 5), Build.FindBuildItemById("Wall"), 3, -1));
 
             string saved = Snapshot();
-            var awayCell = Crew.GetPawnFor(away).Cell;
             Game.Do("call MainMenu.OnSaveGame");
             Assert.True(File.Exists(SaveFile));
 
@@ -121,14 +120,21 @@ namespace Brarinix.Tests
 
             LoadThroughTheMenu();
             Assert.Equal(saved, Snapshot());
-            Assert.All(Crew.Crew, c => Assert.False(c.IsOnMission));
-            var back = Crew.CrewRuntime.Single(r => r.Data.Name == away.Name).Pawn;
-            Assert.True(back.gameObject.activeSelf);
-            Assert.Equal(awayCell, back.Cell);
+            var stillAway = Crew.CrewRuntime.Single(r => r.Data.Name == away.Name);
+            Assert.True(stillAway.Data.IsOnMission);
+            Assert.False(stillAway.Pawn.gameObject.activeSelf);
+            var mission = Assert.Single(Missions.ActiveMissions);
+            Assert.Equal((30 - 2, 30, MissionFocus.Industrial), (mission.DaysRemaining, mission.OriginalDurationDays, mission.Focus));
+            Assert.Same(stillAway.Data, Assert.Single(mission.AssignedCrew));
             Assert.Single(Game.Get<JobManager>().Tasks, t => t.IsOpen && t.Type == TaskType.BuildWall && t.Cell == C(7, 5));
 
             Assert.Equal(1, Crew.TotalDeaths);
-            Assert.Equal(Crew.Crew.Where(c => c.IsAlive), Crew.CrewRuntime.Where(r => r.Pawn.gameObject.activeSelf).Select(r => r.Data));
+            Assert.Equal(Crew.Crew.Where(c => c.IsAlive && !c.IsOnMission), Crew.CrewRuntime.Where(r => r.Pawn.gameObject.activeSelf).Select(r => r.Data));
+
+            // The mission goes on from the load and brings its member back.
+            for (int day = 7; day < 7 + 28; day++) Missions.OnNewDay(day);
+            Assert.True(stillAway.Pawn.gameObject.activeSelf);
+            Assert.Equal(2, Missions.CompletedMissionCount);
         }
 
         [Fact]

@@ -133,6 +133,21 @@ namespace Brarinix.Tests
             Assert.Equal(10f, stats.stored);
             Assert.True(waste.TryConsumeWasteNear(C(1, 2), 4f, 0));
             Assert.False(waste.HasWasteNear(C(6, 6), 0));
+
+            // A powered purifier draws from its own network, though another network's tank comes first in the search around it.
+            Build("WasteTank", 4, 4);
+            Build("Purifier", 5, 5);
+            Build("WasteTank", 6, 5);
+            Build("Wire", 5, 6);
+            Build("Reactor", 6, 6);
+            waste.TickDay();
+            waste.AddWasteNear(C(4, 4), 10f, 0);
+            waste.AddWasteNear(C(6, 5), 10f, 0);
+            Game.Get<PowerSystem>().TickDay();
+            waste.TickDay();
+            Assert.True(waste.TryGetWasteStatsNear(C(4, 4), 0, out var other));
+            Assert.True(waste.TryGetWasteStatsNear(C(6, 5), 0, out var own));
+            Assert.Equal((10f, 8f), (other.stored, own.stored));
         }
     }
 }

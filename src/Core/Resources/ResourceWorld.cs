@@ -154,7 +154,7 @@ namespace Brarinix.Core.Resources
                 if (s.Def == null) continue;
                 if (s.Def.resourceType != type) continue;
 
-                int canTake = Mathf.Min(remaining, s.Amount);
+                int canTake = Mathf.Min(remaining, s.AvailableUnits);
                 if (canTake > 0)
                 {
                     s.Take(canTake);

@@ -64,6 +64,11 @@ namespace Brarinix.UI.Alerts
                 _selection.SelectCell(_cell);
             }
 
+            if (_hasWorldPos && _camera != null)
+            {
+                _camera.SnapTo(_worldPos);
+            }
+
             Destroy(gameObject); // consume
         }
     }

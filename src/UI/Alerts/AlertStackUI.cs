@@ -32,7 +32,7 @@ namespace Brarinix.UI.Alerts
                 string key = _order[i];
                 if (!_itemsByKey.TryGetValue(key, out AlertItemUI item)) { _order.RemoveAt(i); continue; }
 
-                if (item.HasExpiry && now >= item.ExpiresAt)
+                if (item == null || (item.HasExpiry && now >= item.ExpiresAt)) // consumed by a click, or expired
                 {
                     Remove(key);
                 }
