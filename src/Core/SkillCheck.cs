@@ -6,8 +6,8 @@ namespace Brarinix.Core
     {
         public static bool Roll(int skillLevel, float baseFailChance = 0.25f)
         {
-            float successChance = Mathf.Lerp(baseFailChance, 0.02f, skillLevel / 10f);
-            return Random.value > successChance;
+            float failChance = Mathf.Lerp(baseFailChance, 0.02f, skillLevel / 10f);
+            return Random.value > failChance;
         }
     }
 }

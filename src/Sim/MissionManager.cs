@@ -665,10 +665,10 @@ namespace Brarinix.Sim
         private static bool IsStandableWorkCell(GridData grid, Vector3Int cell)
         {
             if (!grid.IsInsideBounds(cell)) return false;
-            var config = grid.GetCell(cell);
-            if (config.Type != CellType.Floor && config.Type != CellType.Scaffold) return false;
-            if (config.ObjectBlocksWalk) return false;
-            if (config.Object == ObjectType.Door && config.DoorSealed) return false;
+            var cd = grid.GetCell(cell);
+            if (cd.Type != CellType.Floor && cd.Type != CellType.Scaffold) return false;
+            if (cd.ObjectBlocksWalk) return false;
+            if (cd.Object == ObjectType.Door && cd.DoorSealed) return false;
             return true;
         }
 

@@ -121,9 +121,9 @@ namespace Brarinix.Sim
                 BuildItemSO item = buildController != null ? buildController.FindBuildItemById(data.ObjectItemId) : null;
                 if (item == null) continue;
 
-                float genPerDay = Mathf.Max(0f, item.oxygenGenPerDay) * dayDt;
-                float usePerDay = Mathf.Max(0f, item.oxygenUsePerDay) * dayDt;
-                if (genPerDay <= 0f && usePerDay <= 0f) continue;
+                float genPerTick = Mathf.Max(0f, item.oxygenGenPerDay) * dayDt;
+                float usePerTick = Mathf.Max(0f, item.oxygenUsePerDay) * dayDt;
+                if (genPerTick <= 0f && usePerTick <= 0f) continue;
 
                 // Optional: oxygen machines also can require power
                 if (item.powerUsePerDay > 0f && powerSystem != null)
@@ -134,7 +134,7 @@ namespace Brarinix.Sim
                 }
 
                 if (_rooms.TryGetValue(data.RoomId, out var room))
-                    room.Oxygen += (genPerDay - usePerDay);
+                    room.Oxygen += (genPerTick - usePerTick);
             }
 
             // 2) Crew oxygen consumption + leaks decay

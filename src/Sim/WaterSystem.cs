@@ -120,9 +120,9 @@ namespace Brarinix.Sim
 
             // расходуем из tanks, budget только учитываем
             float budget = _deliveredBudget.TryGetValue(key, out var b) ? b : 0f;
-            float so = _deliveredSoFar.TryGetValue(key, out var s) ? s : 0f;
+            float soFar = _deliveredSoFar.TryGetValue(key, out var s) ? s : 0f;
 
-            if (so + amount > budget) return false;
+            if (soFar + amount > budget) return false;
 
             if (!_components.TryGetValue(key, out var comp)) return false;
             float need = amount;
@@ -133,14 +133,14 @@ namespace Brarinix.Sim
                 if (need <= 0f) break;
                 if (!_tankWater.TryGetValue(c, out var w) || w <= 0f) continue;
 
-                float takeMax = Mathf.Min(w, need);
-                _tankWater[c] = w - takeMax;
-                need -= takeMax;
+                float take = Mathf.Min(w, need);
+                _tankWater[c] = w - take;
+                need -= take;
             }
 
             if (need > 0.0001f) return false;
 
-            _deliveredSoFar[key] = so + amount;
+            _deliveredSoFar[key] = soFar + amount;
             return true;
         }
 
@@ -257,7 +257,7 @@ namespace Brarinix.Sim
             _hasPump.TryGetValue(key, out var hasPump);
 
             float budget = _deliveredBudget.TryGetValue(key, out var b) ? b : 0f;
-            float so = _deliveredSoFar.TryGetValue(key, out var s) ? s : 0f;
+            float soFar = _deliveredSoFar.TryGetValue(key, out var s) ? s : 0f;
 
             float stored = 0f;
             float cap = 0f;
@@ -283,7 +283,7 @@ namespace Brarinix.Sim
 
             stats.hasPump = hasPump;
             stats.deliveredBudget = budget;
-            stats.deliveredSoFar = so;
+            stats.deliveredSoFar = soFar;
             stats.stored = stored;
             stats.storedCapacity = cap;
             return true;

@@ -134,11 +134,11 @@ namespace Brarinix.UI
             {
                 if (!float.IsNaN(_lastTouchMidpoint.x) && !applyPinch)
                 {
-                    Vector3 worldMinPoint = cam.ScreenToWorldPoint(
+                    Vector3 worldLastMidpoint = cam.ScreenToWorldPoint(
                         new Vector3(_lastTouchMidpoint.x, _lastTouchMidpoint.y, cam.nearClipPlane));
                     Vector3 worldCurrentMidpoint = cam.ScreenToWorldPoint(
                         new Vector3(midpoint.x, midpoint.y, cam.nearClipPlane));
-                    Vector3 worldDelta = (worldMinPoint - worldCurrentMidpoint) * touchTwoFingerPanSpeed;
+                    Vector3 worldDelta = (worldLastMidpoint - worldCurrentMidpoint) * touchTwoFingerPanSpeed;
                     cam.transform.position += new Vector3(worldDelta.x, worldDelta.y, 0f);
                 }
 

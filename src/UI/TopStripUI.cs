@@ -145,9 +145,9 @@ namespace Brarinix.UI
             // Hull enclosure
             if (txtHull != null && build != null && build.Grid != null)
             {
-                bool sealed2 = ShipEnclosureChecker.IsFullyEnclosed(build.Grid);
-                txtHull.text = sealed2 ? "SEALED" : "LEAKING";
-                txtHull.color = sealed2 ? hullSealedCol : hullLeakingCol;
+                bool hullSealed = ShipEnclosureChecker.IsFullyEnclosed(build.Grid);
+                txtHull.text = hullSealed ? "SEALED" : "LEAKING";
+                txtHull.color = hullSealed ? hullSealedCol : hullLeakingCol;
             }
         }
 
