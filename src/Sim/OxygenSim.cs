@@ -106,7 +106,7 @@ namespace Brarinix.Sim
                 var stage = cropDb.GetStage(crop, data.HydroStage);
 
                 if (_rooms.TryGetValue(data.RoomId, out var room))
-                    room.Oxygen += (float)stage.o2PerTick;
+                    room.Oxygen += stage.o2PerTick;
             }
 
             // 1b) Build item oxygen production/use (per tick)

@@ -124,7 +124,7 @@ namespace Brarinix.Sim
 
                     // Desired waste draw per day for this purifier.
                     float desiredWaste =
-                        (item.wasteUsePerDay > 0f) ? item.wasteUsePerDay : Mathf.Max(0f, (float)item.throughput);
+                        (item.wasteUsePerDay > 0f) ? item.wasteUsePerDay : Mathf.Max(0f, item.throughput);
                     dbg.desiredWaste = desiredWaste;
 
                     if (desiredWaste <= 0f)

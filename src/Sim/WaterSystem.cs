@@ -275,8 +275,7 @@ namespace Brarinix.Sim
                     if (item.capacity > 0)
                     {
                         cap += item.capacity;
-                        float w = _tankWater.TryGetValue(c, out var tw0) ? tw0 : 0f;
-                        stored += w;
+                        stored += _tankWater.TryGetValue(c, out var w) ? w : 0f;
                     }
                 }
             }

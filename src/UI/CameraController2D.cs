@@ -51,7 +51,6 @@ namespace Brarinix.UI
         private void Awake()
         {
             if (cam == null) cam = Camera.main;
-            if (cam == null) cam = Camera.main;
             if (ppc == null && cam != null) ppc = cam.GetComponent<PixelPerfectCamera>();
         }
         private void Start()
@@ -155,7 +154,6 @@ namespace Brarinix.UI
                 return;
             }
 
-            float pinchDeltaApplied = pinchDelta;
             if (hasMeaningfulPinch) // a slow pinch's small changes add up until they pass the threshold
                 _lastTouchPinchDistance = distance;
 
@@ -164,7 +162,7 @@ namespace Brarinix.UI
 
             if (ppc != null && ppuSteps != null && ppuSteps.Length > 0)
             {
-                int dir = pinchDeltaApplied > 0f ? +1 : -1;
+                int dir = pinchDelta > 0f ? +1 : -1;
                 _ppuIndex = Mathf.Clamp(_ppuIndex + dir, 0, ppuSteps.Length - 1);
                 ppc.assetsPPU = ppuSteps[_ppuIndex];
                 return;
@@ -173,13 +171,13 @@ namespace Brarinix.UI
             if (cam.orthographic)
             {
                 cam.orthographicSize = Mathf.Clamp(
-                    cam.orthographicSize - pinchDeltaApplied * touchPinchZoomSpeed,
+                    cam.orthographicSize - pinchDelta * touchPinchZoomSpeed,
                     minOrthoSize, maxOrthoSize);
                 return;
             }
 
             cam.fieldOfView = Mathf.Clamp(
-                cam.fieldOfView - pinchDeltaApplied * touchPinchZoomSpeed,
+                cam.fieldOfView - pinchDelta * touchPinchZoomSpeed,
                 20f, 75f);
         }
 
@@ -245,7 +243,7 @@ namespace Brarinix.UI
             if (ppc != null && ppuSteps != null && ppuSteps.Length > 0)
             {
                 // Lower PPU => covers more overall distance. Normalize to startStep.
-                return (float)ppuSteps[_ppuIndex] / (float)ppuSteps[startStepIndex];
+                return (float)ppuSteps[_ppuIndex] / ppuSteps[startStepIndex];
             }
             return 1f; // ortho-size path already covers more space; panning stays constant.
         }

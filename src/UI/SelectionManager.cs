@@ -145,7 +145,7 @@ namespace Brarinix.UI
             Vector3 wp = Camera.main.ScreenToWorldPoint(screenPos);
 
             // Small raycast at point
-            var hit = Physics2D.Raycast((Vector2)wp, Vector2.zero, 0f, pawnLayerMask);
+            var hit = Physics2D.Raycast(wp, Vector2.zero, 0f, pawnLayerMask);
             if (hit.collider == null) return null;
 
             // Pawn might be on child object, so find upward

@@ -111,7 +111,7 @@ namespace Brarinix.UI
         {
             if (Camera.main == null) return;
 
-            Vector3 world = Camera.main.ScreenToWorldPoint((Vector3)screenPos);
+            Vector3 world = Camera.main.ScreenToWorldPoint(screenPos);
             world.z = 0f;
 
             Vector3Int cell = gridLayout.WorldToCell(world);
