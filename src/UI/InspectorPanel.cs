@@ -520,7 +520,7 @@ namespace Brarinix.UI
             // If someone else already assigned to this bed, unassign them
             var already = FindCrewAssignedToBed(bedCell);
             if (already != null && already != chosen)
-                already.AssignedBedCell = new Vector3Int(int.MinValue, int.MinValue, 0);
+                already.AssignedBedCell = CrewMember.NoBed;
 
             // If chosen already had a bed, clear it so it moves here
             if (chosen.HasBed && chosen.AssignedBedCell != bedCell)
@@ -528,7 +528,7 @@ namespace Brarinix.UI
                 var oldBed = build.Grid.GetCell(chosen.AssignedBedCell);
                 oldBed.BedAssignedCrewId = -1;
                 build.Grid.OverwriteCellData(chosen.AssignedBedCell, oldBed);
-                chosen.AssignedBedCell = new Vector3Int(int.MinValue, int.MinValue, 0);
+                chosen.AssignedBedCell = CrewMember.NoBed;
             }
 
             chosen.AssignedBedCell = bedCell;
@@ -582,7 +582,7 @@ namespace Brarinix.UI
         {
             var assigned = FindCrewAssignedToBed(bedCell);
             if (assigned != null)
-                assigned.AssignedBedCell = new Vector3Int(int.MinValue, int.MinValue, 0);
+                assigned.AssignedBedCell = CrewMember.NoBed;
         }
 
         private void OnSetHydroCropClicked()
