@@ -41,8 +41,8 @@ namespace Brarinix.Build
         public int requiredConstructionSkill = 0;
 
         [Header("Stats (later)")]
-        public int powerDelta;   // +consume / -generate (later)
-        public string tag;      // "gravity", "air", "power" etc (later)
+        public int powerDelta;   // +consume / -generate
+        public string tag;      // "gravity", "air", "power" etc
 
         [Header("Utility")]
         public bool isUtility;                 // if false, ignore utility fields

@@ -76,7 +76,7 @@ namespace Brarinix.Core.Resources
             if (def == null || amount <= 0) return false;
             if (build == null || !build.Grid.IsInsideBounds(cell)) return false;
 
-            // flooring only for v1
+            // flooring only
             var cd = build.Grid.GetCell(cell);
             if (cd.Type != CellType.Floor && cd.Type != CellType.Scaffold) return false;
 
@@ -174,7 +174,7 @@ namespace Brarinix.Core.Resources
             if (build == null || !build.Grid.IsInsideBounds(cell))
                 return false;
 
-            // Flooring-only for v1
+            // Flooring-only
             var cd = build.Grid.GetCell(cell);
             if (cd.Type != CellType.Floor && cd.Type != CellType.Scaffold)
                 return false;
@@ -204,7 +204,7 @@ namespace Brarinix.Core.Resources
             if (existing == null || incoming == null) return false;
             if (!existing.stackable || !incoming.stackable) return false;
 
-            // v1: only merge identical resource types
+            // only merge identical resource types
             return existing.resourceType == incoming.resourceType;
         }
         public bool TrySpawnNear(ResourceDefSO def, int amount, Vector3Int near, int maxRadius, out int accepted)
